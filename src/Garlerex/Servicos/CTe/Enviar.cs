@@ -5,21 +5,20 @@ using System.Linq;
 using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using Util;
 
 namespace Garlerex.Servicos.CTe
 {
     /// <summary>
     /// Submits a CT-e either synchronously or by batch receipt, then saves the results.
     /// </summary>
-    class Enviar
+    public class Enviar
     {
         private CTe_Util.Util cte = new CTe_Util.Util();
 
         /// <summary>
         /// arquivoAutorizado is required only when assincrono is false.
         /// </summary>
-        internal bool EnviarCTe(string arquivoXMLPath, string siglaWS, out string nrReciboEnvio, string nomeCertificado, string proxy, string usuario, string senha,
+        public bool EnviarCTe(string arquivoXMLPath, string siglaWS, out string nrReciboEnvio, string nomeCertificado, string proxy, string usuario, string senha,
             string licencaDLL, out string msgResultado, out int cdRetorno, out string retDhProtocolo, string versao, out string msgDados, bool assincrono, string arquivoAutorizado)
         {
             nrReciboEnvio = "";
@@ -103,7 +102,7 @@ namespace Garlerex.Servicos.CTe
             {
                 string gravarMsgResultado;
                 // The response overwrites the source XML file at arquivoXMLPath.
-                bool gravar = global::Util.ManipulaArquivo.gravarArquivo(out gravarMsgResultado, retorno, arquivoXMLPath);
+                bool gravar = ManipulaArquivos.GravarArquivo(out gravarMsgResultado, retorno, arquivoXMLPath);
                 if (!gravar)
                 {
                     msgResultado = string.Join("|", msgResultado, gravarMsgResultado);
@@ -115,7 +114,7 @@ namespace Garlerex.Servicos.CTe
                     // produces it for status 103.
                     if (cdRetorno.Equals(100))
                     {
-                        gravar = global::Util.ManipulaArquivo.gravarArquivo(out gravarMsgResultado, retornoAutorizado, arquivoAutorizado);
+                        gravar = ManipulaArquivos.GravarArquivo(out gravarMsgResultado, retornoAutorizado, arquivoAutorizado);
 
                         if (!gravar)
                         {

@@ -5,18 +5,17 @@ using System.Linq;
 using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using Util;
 
 namespace Garlerex.Servicos.CTe
 {
     /// <summary>
     /// Sends a GTV-e document read from one file and saves the signed XML to a different file.
     /// </summary>
-    class EnviarGTVe
+    public class EnviarGTVe
     {
         private CTe_Util.Util cte = new CTe_Util.Util();
 
-        internal bool EnviarCTeGTVe(string siglaWS, string versao, string nomeCertificado, out string retMsgDados, out string retMsgRetWS, out int cStat, out string retMsgResultado,
+        public bool EnviarCTeGTVe(string siglaWS, string versao, string nomeCertificado, out string retMsgDados, out string retMsgRetWS, out int cStat, out string retMsgResultado,
             out string retGTVeAssinadoXML, out string retNProtocolo, out string retDProtocolo, string proxy, string usuario, string senha, string licenca, string arquivoXMLPathOrigem, string arquivoXMLPathDestino)
         {
             retMsgDados = "";
@@ -96,7 +95,7 @@ namespace Garlerex.Servicos.CTe
             else
             {
                 // What gets saved is the signed GTV-e XML, not the web service response.
-                bool gravar = global::Util.ManipulaArquivo.gravarArquivo(out gravarMsgResultado, retGTVeAssinadoXML, arquivoXMLPathDestino);
+                bool gravar = ManipulaArquivos.GravarArquivo(out gravarMsgResultado, retGTVeAssinadoXML, arquivoXMLPathDestino);
                 if (!gravar)
                 {
                     retMsgResultado = string.Join("|", retMsgResultado, gravarMsgResultado);

@@ -1,6 +1,5 @@
 using System;
 using System.Xml;
-using Util;
 using System.Xml.Linq;
 using Garlerex.Util;
 using System.IO;
@@ -12,7 +11,7 @@ namespace Garlerex.Servicos.CTe
     /// Sends the delivery-attempt event for a CT-e. Parameters arrive as one XML string and the
     /// results are written back into that same string.
     /// </summary>
-    class EnviarIE
+    public class EnviarIE
     {
         private CTe_Util.Util cte = new CTe_Util.Util();
 
@@ -21,7 +20,7 @@ namespace Garlerex.Servicos.CTe
         /// cases the outcome is in cStat and msgResultado, serialized back into XmlvParams, except
         /// on the image-encoding exit.
         /// </summary>
-        internal Boolean CTeEnviarIE(ref string XmlvParams)
+        public Boolean CTeEnviarIE(ref string XmlvParams)
         {
             string chIdEvento;
             string hashTentativaEntrega = "";
@@ -52,14 +51,13 @@ namespace Garlerex.Servicos.CTe
                 }
             }
 
-            // Takes 14 characters from offset 6 of the 44-digit key. The licence check below uses
-            // offset 5 instead, so the two substrings are off by one position.
+            // The issuer's CNPJ: 14 characters from offset 6 of the 44-digit key (cUF 2, AAMM 4).
             chIdEvento = vParams.chCTe.Substring(6, 14);
 
-            // The true flag and the key slice passed here are the ones checked against the
-            // licence. The chCTe length of 44 was already confirmed during validation, so
-            // Substring cannot throw.
-            if (!ValidaLicenca.ValidarLicenca(vParams.licenca, vParams.tipoAmbiente, ValidaLicenca.Produto.CTeLibrary, out vParams.msgResultado, out vParams.cStat, true, vParams.chCTe.Substring(5, 14)))
+            // The true flag and the issuer's CNPJ are the ones checked against the licence. The
+            // chCTe length of 44 was already confirmed during validation, so Substring cannot
+            // throw.
+            if (!ValidaLicenca.ValidarLicenca(vParams.licenca, vParams.tipoAmbiente, ValidaLicenca.Produto.CTeLibrary, out vParams.msgResultado, out vParams.cStat, true, chIdEvento))
             {
                 XmlvParams = ConverteToXML(vParams);
                 return false;
@@ -115,7 +113,7 @@ namespace Garlerex.Servicos.CTe
             if (vParams.cStat == 135 && !string.IsNullOrEmpty(vParams.retornoXML))
             {
                 vParams.cStatSalvaArq = 0;
-                bool gravado = global::Util.ManipulaArquivo.gravarArquivo(out vParams.msgResultSalvaArq, vParams.retornoXML, vParams.arquivoDestino);
+                bool gravado = ManipulaArquivos.GravarArquivo(out vParams.msgResultSalvaArq, vParams.retornoXML, vParams.arquivoDestino);
                 if (!gravado) { vParams.cStatSalvaArq = -999; } // Erro desconhecido, talvez Permissão negada.
             }
 

@@ -5,18 +5,17 @@ using System.Linq;
 using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using Util;
 
 namespace Garlerex.Servicos.CTe
 {
     /// <summary>
     /// Sends the GTV information event for a CT-e OS and saves the returned protocol XML.
     /// </summary>
-    class EnviarOSGTV
+    public class EnviarOSGTV
     {
         private CTe_Util.Util cte = new CTe_Util.Util();
 
-        internal bool EnviarOsCTeGTV(out string RetXMLProtocolo, string siglaWS, int tipoAmbiente, string nomeCertificado, string versao, out string retMsgDados, out string retMsgRetWS,
+        public bool EnviarOsCTeGTV(out string RetXMLProtocolo, string siglaWS, int tipoAmbiente, string nomeCertificado, string versao, out string retMsgDados, out string retMsgRetWS,
             out int cStat, out string retMsgResultado, string chaveCTe, int nroInfGTV, string dhEvento, out string retNProtocolo, out string retDProtocolo, 
             string proxy, string usuario, string senha, string licenca, string arquivoXMLInfGTV, string arquivoXMLPath)
         {
@@ -61,7 +60,7 @@ namespace Garlerex.Servicos.CTe
             else
             {
                 string gravarMsgResultado;
-                bool gravar = global::Util.ManipulaArquivo.gravarArquivo(out gravarMsgResultado, RetXMLProtocolo, arquivoXMLPath);
+                bool gravar = ManipulaArquivos.GravarArquivo(out gravarMsgResultado, RetXMLProtocolo, arquivoXMLPath);
                 if (!gravar)
                 {
                     retMsgResultado = string.Join("|", retMsgResultado, gravarMsgResultado);

@@ -4,14 +4,13 @@ using System;
 using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using Util;
 
 namespace Garlerex.Servicos.CTe
 {
     /// <summary>
     /// Sends the service-disagreement event from the tomador of a CT-e.
     /// </summary>
-    class EnviarPrestDesacordo
+    public class EnviarPrestDesacordo
     {
         private CTe_Util.Util cte = new CTe_Util.Util();
 
@@ -19,7 +18,7 @@ namespace Garlerex.Servicos.CTe
         /// Returns the protocol XML only when cStat is 135. Every other case returns an empty
         /// string, with the reason in msgResultado.
         /// </summary>
-        internal string EnviarPrestDesacordoCTe(string siglaWS, int ambiente, string nomeCertificado, string versao, string arquivoDestino, out string msgDadosXml, out string msgRetWSXml,
+        public string EnviarPrestDesacordoCTe(string siglaWS, int ambiente, string nomeCertificado, string versao, string arquivoDestino, out string msgDadosXml, out string msgRetWSXml,
             out int cStat, out string msgResultado, string chaveCTe, string CNPJTomador, string xObs, string dhEvento, out string nProtocolo, out string retDhProtocolo,
             string proxy, string usuario, string senha, string licencaDLL)
         {

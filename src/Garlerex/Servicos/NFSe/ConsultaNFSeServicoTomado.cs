@@ -8,7 +8,7 @@ namespace Garlerex.Servicos.NFSe
     /// Converts an XML parameter block into call arguments, validates them, queries services taken
     /// through the shared utility, and writes the results back into the same XML.
     /// </summary>
-    internal class ConsultaNFSeServicoTomado
+    public class ConsultaNFSeServicoTomado
     {
         /// <summary>
         /// One utility instance serves both the certificate lookup and the web-service call for
@@ -57,11 +57,10 @@ namespace Garlerex.Servicos.NFSe
         }
 
         /// <summary>
-        /// XmlvParams is both input and output. On success it is replaced by the serialized struct
-        /// with results filled in. On any early return it is left as received, and the method
-        /// returns an empty string.
+        /// XmlvParams is both input and output. It is replaced by the serialized struct with results
+        /// filled in, on success and on every early stop, where the method returns an empty string.
         /// </summary>
-        internal String ConsultarNFSeServicoTomado(ref String XmlvParams)
+        public String ConsultarNFSeServicoTomado(ref String XmlvParams)
         {
             DateTime dt;
 
@@ -87,7 +86,7 @@ namespace Garlerex.Servicos.NFSe
             if (String.IsNullOrEmpty(vParams.NomeCertificado))
             {
                 vParams.cStat = nfse.PegaNomeCertificado(ref vParams.NomeCertificado, out vParams.MsgResultado);
-                if (vParams.cStat > 5402) return "";
+                if (vParams.cStat > 5402) { XmlvParams = this.ConverteToXML(vParams); return ""; }
             }
 
             String vCNPJPrestador;
@@ -104,9 +103,9 @@ namespace Garlerex.Servicos.NFSe
             // CPF values for the service call.
             if (this.ValidarConsultarNFSeServicoTomado("NFSeConsultarServicoTomado:", ref vParams.MsgResultado, vParams.CdMunicipio, vParams.TipoAmbiente, vParams.CNPJCPFPrestador, out vCNPJPrestador, out vCPFPrestador, vParams.CNPJCPFTomador, out vCNPJTomador, out vCPFTomador, vParams.CNPJCPFConsulente, out vCNPJConsulente, out vCPFConsulente, vParams.CNPJCPFIntermediario, out vCNPJIntermediario, out vCPFIntermediario))
             {
-                // A status of -1 marks a parameter error. The struct is not serialized back, so
-                // the caller's XML keeps its original content.
+                // A status of -1 marks a parameter error, serialized back with its message.
                 vParams.cStat = -1;
+                XmlvParams = this.ConverteToXML(vParams);
                 return "";
             }
 
@@ -118,6 +117,7 @@ namespace Garlerex.Servicos.NFSe
                 // The licence message is prefixed with the function name, matching the validation
                 // messages.
                 vParams.MsgResultado = "NFSeConsultarServicoTomado: " + vParams.MsgResultado;
+                XmlvParams = this.ConverteToXML(vParams);
                 return "";
             }
 

@@ -8,7 +8,7 @@ namespace Garlerex.Servicos.NFSe
     /// Reads a lot file that was already sent and asks the city service for that lot's processing
     /// status.
     /// </summary>
-    internal class ConsultaSituacaoLoteRPS
+    public class ConsultaSituacaoLoteRPS
     {
         private NFSe_Util.Util NFSe = new NFSe_Util.Util();
 
@@ -30,7 +30,7 @@ namespace Garlerex.Servicos.NFSe
         /// <param name="situacao">Contem a situação do lote (CondicaoConsulta.6=Processado com sucesso)</param>
         /// <param name="listaMensagemRetorno">Lista de mensagem de erro se houver CondicaoConsulta.5=Processado com erro</param>
         /// <returns></returns>
-        internal Boolean ConsultarSituacaoLoteRPS(String cdMunicipio, String certificado, int tpAmbiente, String versao, out String xmlEnvio, string arquivoLote, out String xmlRetorno, out int cStat, out string msgResultado, string CNPJPrestador, string IMPrestador, string protocolo, out string nrLote, out string situacao, out string listaMensagemRetorno, String proxy, String usuario, String senha, String licenca)
+        public Boolean ConsultarSituacaoLoteRPS(String cdMunicipio, String certificado, int tpAmbiente, String versao, out String xmlEnvio, string arquivoLote, out String xmlRetorno, out int cStat, out string msgResultado, string CNPJPrestador, string IMPrestador, string protocolo, out string nrLote, out string situacao, out string listaMensagemRetorno, String proxy, String usuario, String senha, String licenca)
         {
             xmlRetorno = "";
             msgResultado = "";

@@ -9,13 +9,13 @@ namespace Garlerex.Servicos.NFSe
     /// <summary>
     /// Issues NFS-e from an input XML file and writes the service response to a separate file.
     /// </summary>
-    internal class GeraNFSeEnvioV2
+    public class GeraNFSeEnvioV2
     {
         /// <summary>
         /// Returns the raw service response, or an empty string when the certificate or a parameter
         /// fails. All string inputs must be non-null.
         /// </summary>
-        internal String GerarNFSeEnvioV2(String cdMunic, String certificado, Int32 tpAmb, String versao, String arquivoEntrada, String arquivoResposta, out Int32 cStat, out String msgResultado, out String listaNFSe, out String listaMensagemAlertaRetorno, out String listaMensagemRetorno, out String SoapMsgTx, out String SoapMsgRx, String proxy, String usuario, String senha, String licenca)
+        public String GerarNFSeEnvioV2(String cdMunic, String certificado, Int32 tpAmb, String versao, String arquivoEntrada, String arquivoResposta, out Int32 cStat, out String msgResultado, out String listaNFSe, out String listaMensagemAlertaRetorno, out String listaMensagemRetorno, out String SoapMsgTx, out String SoapMsgRx, String proxy, String usuario, String senha, String licenca)
         {
             cStat = 0;
             msgResultado = "";

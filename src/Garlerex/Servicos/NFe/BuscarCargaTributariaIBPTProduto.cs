@@ -6,9 +6,9 @@ namespace Garlerex.Servicos.NFe
     /// Thin wrapper that fixes the search type through the constructor and forwards the query to
     /// the base class unchanged.
     /// </summary>
-    class BuscarCargaTributariaIBPTProduto : BuscarCargaTributariaIBPT
+    public class BuscarCargaTributariaIBPTProduto : BuscarCargaTributariaIBPT
     {
-        internal BuscarCargaTributariaIBPTProduto(int tpPesquisa)
+        public BuscarCargaTributariaIBPTProduto(int tpPesquisa)
         {
             this.tpPesquisa = tpPesquisa;
         }
@@ -16,7 +16,7 @@ namespace Garlerex.Servicos.NFe
         /// Hides the base method with new, so which one runs depends on the static type of the
         /// reference.
         /// </summary>
-        internal new bool ConsultaCargaTributaria(string token, string CNPJ, string Ncm,
+        public new bool ConsultaCargaTributaria(string token, string CNPJ, string Ncm,
             string uf,
             string codExcecaoNCM,
             string descricao,

@@ -10,14 +10,14 @@ namespace Garlerex.Servicos.NFe
     /// <summary>
     /// Sends the event for ALC/ZFM import not converted into exemption, and saves the returned XML.
     /// </summary>
-    class NFeImportaALC_ZFMNaoConvertidaIsencaoEv
+    public class NFeImportaALC_ZFMNaoConvertidaIsencaoEv
     {
         NFe_Util_2G.Util nfe = new NFe_Util_2G.Util();
         /// <summary>
         /// tpAmbcStatGravacao goes in as the environment (1 or 2) and comes out as 0, or -1 when
         /// saving the file failed.
         /// </summary>
-        internal string NFeImportarALC_ZFMNaoConvertidaIsencaoEv(string siglaWS, ref int tpAmbcStatGravacao, string nomeCertificado, string versao,
+        public string NFeImportarALC_ZFMNaoConvertidaIsencaoEv(string siglaWS, ref int tpAmbcStatGravacao, string nomeCertificado, string versao,
             int tpAutor, string CNPJCPFAutor, string cOrgaoAutor, string chaveNFe,
             string dhEvento, int nSeqEvento, string verAplic, string gConsumoZFM, string pathXMLRetEvento, out string msgResulGravacao, out string nProt, out string dProt,
                                                                 out string msgDados, out string msgRetWS,
@@ -152,7 +152,7 @@ namespace Garlerex.Servicos.NFe
         /// Returns a gConsumo fragment meant to be passed as the gConsumoZFM argument; numbers are
         /// written with XML invariant formatting, for example 12.5 as 12.5.
         /// </summary>
-        internal string NFeGerargConsumoZFM(int nItem, double vIBS, double vCBS, double qtde, string unidade)
+        public string NFeGerargConsumoZFM(int nItem, double vIBS, double vCBS, double qtde, string unidade)
         {
             System.Xml.Linq.XElement x_consumoZFM = new System.Xml.Linq.XElement(
                 new System.Xml.Linq.XElement("gConsumo",

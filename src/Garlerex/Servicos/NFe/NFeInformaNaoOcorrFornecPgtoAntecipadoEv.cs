@@ -11,14 +11,14 @@ namespace Garlerex.Servicos.NFe
     /// Sends the event reporting that supply with prepaid payment did not occur, and saves the
     /// returned XML.
     /// </summary>
-    class NFeInformaNaoOcorrFornecPgtoAntecipadoEv
+    public class NFeInformaNaoOcorrFornecPgtoAntecipadoEv
     {
         NFe_Util_2G.Util nfe = new NFe_Util_2G.Util();
         /// <summary>
         /// tpAmbcStatGravacao goes in as the environment (1 or 2) and comes out as 0, or -1 when
         /// saving the file failed.
         /// </summary>
-        internal string NFeInformarNaoOcorrFornecPgtoAntecipadoEv(string siglaWS, ref int tpAmbcStatGravacao, string nomeCertificado, string versao,
+        public string NFeInformarNaoOcorrFornecPgtoAntecipadoEv(string siglaWS, ref int tpAmbcStatGravacao, string nomeCertificado, string versao,
                                             int tpAutor, string CNPJCPFAutor, string cOrgaoAutor, string chaveNFe, string dhEvento,
                                             int nSeqEvento, string verAplic, string gItemNaoFornecido, string pathXMLRetEvento, out string msgResulGravacao, out string nProt, out string dProt,
                                             out string msgDados, out string msgRetWS,
@@ -152,7 +152,7 @@ namespace Garlerex.Servicos.NFe
         /// Builds the gItemNaoFornecido fragment for the gItemNaoFornecido argument, using
         /// invariant number formatting, for example 3.5 as 3.5.
         /// </summary>
-        internal string NFeGerargItemNaoFornecido(int nItem, double vIBS, double vCBS, double qNaoFornecida, string uNaoFornecida)
+        public string NFeGerargItemNaoFornecido(int nItem, double vIBS, double vCBS, double qNaoFornecida, string uNaoFornecida)
         {
             System.Xml.Linq.XElement x_itemNaoFornecido = new System.Xml.Linq.XElement(
                 new System.Xml.Linq.XElement("gItemNaoFornecido",

@@ -9,14 +9,14 @@ namespace Garlerex.Servicos.NFe
     /// Sends the acceptance or refusal of a CBS credit transfer request, and saves the returned
     /// XML.
     /// </summary>
-    class NFeManifestacaPedTransCredCBSEv
+    public class NFeManifestacaPedTransCredCBSEv
     {
         NFe_Util_2G.Util nfe = new NFe_Util_2G.Util();
         /// <summary>
         /// indAceitacao must be "0" (refused) or "1" (accepted); tpAmbcStatGravacao comes out as 0,
         /// or -1 on a failed save.
         /// </summary>
-        internal string NFeManifestacarPedTransCredCBSEv(string siglaWS, ref int tpAmbcStatGravacao, string nomeCertificado, string versao,
+        public string NFeManifestacarPedTransCredCBSEv(string siglaWS, ref int tpAmbcStatGravacao, string nomeCertificado, string versao,
                                             int tpAutor, string CNPJCPFAutor, string cOrgaoAutor, string chaveNFe, string dhEvento,
                                             int nSeqEvento, string verAplic, string indAceitacao, string pathXMLRetEvento, out string msgResultGravacao, out string nProt, out string dProt,
                                             out string msgDados, out string msgRetWS,

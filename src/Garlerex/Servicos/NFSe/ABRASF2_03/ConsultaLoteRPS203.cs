@@ -11,7 +11,7 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
     /// Builds, signs when needed and sends an ABRASF 2.03 ConsultarLoteRps request, then maps the
     /// service status to the library's codes.
     /// </summary>
-    internal class ConsultaLoteRPS203
+    public class ConsultaLoteRPS203
     {
         private NFSe_Util.Util NFSe = new NFSe_Util.Util();
 
@@ -33,7 +33,7 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
         /// <param name="CodVerificacao">Código de verificação da NFSe</param>
         /// <param name="versaoXML">Versão do xml</param>
         /// <returns></returns>
-        internal Boolean ConsultarLoteRPS203(String cdMunicipio, String certificado, int tpAmbiente, out String xmlEnviadoWs, out int cStat, out string msgResultado, string CNPJCPFPrestador, string IMPrestador, string protocolo, out string listaMensagemRetorno, out string situacaoRPS, out string nrNFSe, out string CodVerificacao, String versaoXML, out String xmlResposta, String proxy, String usuario, String senha, String licenca)
+        public Boolean ConsultarLoteRPS203(String cdMunicipio, String certificado, int tpAmbiente, out String xmlEnviadoWs, out int cStat, out string msgResultado, string CNPJCPFPrestador, string IMPrestador, string protocolo, out string listaMensagemRetorno, out string situacaoRPS, out string nrNFSe, out string CodVerificacao, String versaoXML, out String xmlResposta, String proxy, String usuario, String senha, String licenca)
         {
             String nroLote = "";
             // usado no webservice

@@ -10,7 +10,7 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
     /// <summary>
     /// Classe para consultar notas de serviço prestado de uma prefeitura com o layout padrão ABRASF, versão 2.03.
     /// </summary>
-    class ConsultaNfseServicoPrestado203
+    public class ConsultaNfseServicoPrestado203
     {
         #region "Métodos ConsultarNfseServicoPrestado203"
 
@@ -20,7 +20,7 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
         /// the outcome. All out values start empty or zero so every early return leaves them
         /// defined.
         /// </summary>
-        internal bool ConsultarNfseServicoPrestado203(string cdMunicipio, string certificado, int tpAmbiente,
+        public bool ConsultarNfseServicoPrestado203(string cdMunicipio, string certificado, int tpAmbiente,
                                                       out string xmlEnviadoWs, out int cStat, out string msgResultado,
                                                       string CNPJCPFPrestador, string IMPrestador, out string listaMensagemRetorno, out string sNFSeXML,
                                                       out string dhCancelamento, string nrNFSe, out string CodVerificacao, string versaoXML, out string xmlResposta, string proxy, string usuario, string senha, string licenca)

@@ -35,9 +35,9 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
         }
 
         /// <summary>
-        /// Only municipality code 3550407 has a layout here; any other code returns an empty
-        /// string, which callers would send as an empty request. Unlike the other builders, the
-        /// body goes into CDATA without stripping the declaration or namespace.
+        /// Municipality codes 3550407 and 3506003 (Bauru) have a layout here; any other code
+        /// returns an empty string, which callers would send as an empty request. Unlike the other
+        /// builders, the body goes into CDATA without stripping the declaration or namespace.
         /// </summary>
         internal string CriarEnvelopeSoapConsultarNfseServicoPrestado(string xmlBody, string cdMunicipio, string versaoCab = "2.03", string versaoDados = "2.03")
         {
@@ -58,6 +58,16 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
                     stringRetorno.AppendLine("</nfse:ConsultarNfse>");
                     stringRetorno.AppendLine("</soapenv:Body>");
                     stringRetorno.AppendLine("</soapenv:Envelope>");
+                    break;
+                case "3506003":    // BAURU / SP
+                    stringRetorno.Append("<soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:nfse=\"http://nfse.abrasf.org.br\">");
+                    stringRetorno.Append("<soapenv:Header/>");
+                    stringRetorno.Append("<soapenv:Body>");
+                    stringRetorno.Append("<nfse:consultarNfseServicoPrestado>");
+                    stringRetorno.Append("<xml><![CDATA[" + xmlBody + "]]></xml>");
+                    stringRetorno.Append("</nfse:consultarNfseServicoPrestado>");
+                    stringRetorno.Append("</soapenv:Body>");
+                    stringRetorno.Append("</soapenv:Envelope>");
                     break;
             }
             return stringRetorno.ToString();

@@ -9,7 +9,7 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
     /// <summary>
     /// Classe para geração de lote para o modelo de RPS.
     /// </summary>
-    class GeraLoteRPSV203
+    public class GeraLoteRPSV203
     {
         /// <summary>
         /// Gera o arquivo XML para envio de lote na versão 2.03.<br />
@@ -43,7 +43,7 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
         /// -3: Erro no XML gerado.
         /// -5: Falta de dados para processamento.
         /// 5800: Arquivo XML gerado com sucesso.</returns>
-        internal bool GerarLoteRPSV203(string codMunicipio, string pathArquivoXMLRPS, string provedor, ref string nomeCertificado, string pathArquivoXML, string lote, out string retXMLgerado,
+        public bool GerarLoteRPSV203(string codMunicipio, string pathArquivoXMLRPS, string provedor, ref string nomeCertificado, string pathArquivoXML, string lote, out string retXMLgerado,
                                       out string msgResultado, out int cStat, out string msgResulGravacao, out int cStatGravacao)
         {
             cStat = 0;

@@ -21,6 +21,15 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
             if (certificado != null)
                 webRequestHandler.ClientCertificates.Add(certificado);
 
+            //a proxy deve ser informada no formato IP:PORTA; usuário e senha só com o usuário informado
+            if (!string.IsNullOrEmpty(proxy))
+            {
+                System.Net.WebProxy wbp = new System.Net.WebProxy(proxy, true);
+                if (!string.IsNullOrEmpty(usuario))
+                    wbp.Credentials = new System.Net.NetworkCredential(usuario, senha);
+                webRequestHandler.Proxy = wbp;
+            }
+
             HttpClient client = new HttpClient(webRequestHandler);
             // Disabling Expect: 100-continue and chunked transfer makes the body go out in a
             // single request with a Content-Length.
@@ -35,7 +44,7 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
             HttpContent content = new StringContent(soapEnvelopeXml, Encoding.UTF8, "text/xml");
             // Blocks on the async post; network failures surface as an AggregateException from
             // Result rather than as cStat.
-            var response = client.PostAsync(new Uri(url), content).Result;
+            var response = client.PostAsync(new Uri(Garlerex.Util.EnderecoWS.Ajustar(url)), content).Result;
 
             Stream responseStream = null;
             if (response != null)

@@ -13,7 +13,7 @@ namespace NFSe_DLL.Servicos.NFSe.ABRASF2_03
     /// Sends an RPS batch asynchronously: the reply carries only a protocol, the lot number and the
     /// receipt date, not the invoices.
     /// </summary>
-    internal class EnviaLoteRPSv203
+    public class EnviaLoteRPSv203
     {
         #region EnviarLoteRPSv203Assic
 
@@ -21,7 +21,7 @@ namespace NFSe_DLL.Servicos.NFSe.ABRASF2_03
         /// Returns the raw webservice reply, or an empty string when any check, signing or
         /// validation step fails.
         /// </summary>
-        internal string EnviarLoteRPSv203Assinc(string cdMunicipio, string certificado, int tpAmbiente, string versaoDados, string arquivoEntrada, string arquivoResposta, out int cdResultado, out string msgResultado, string CNPJPrestador, out string nrLote, out string dtRecebimento, out string protocolo, out string listaMensagemRetorno, out string msgResultGravacao, out int cStatGravacao, string proxy, string usuario, string senha, string licencaDll)
+        public string EnviarLoteRPSv203Assinc(string cdMunicipio, string certificado, int tpAmbiente, string versaoDados, string arquivoEntrada, string arquivoResposta, out int cdResultado, out string msgResultado, string CNPJPrestador, out string nrLote, out string dtRecebimento, out string protocolo, out string listaMensagemRetorno, out string msgResultGravacao, out int cStatGravacao, string proxy, string usuario, string senha, string licencaDll)
         {
             NFSe_Util.Util assinaDocsXMLDSig = new NFSe_Util.Util();
 
