@@ -4,7 +4,6 @@
 using System;
 using System.IO;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Bibliotecas;
 
@@ -18,14 +17,7 @@ namespace CTe_Util
         /// </summary>
         public int PegaNomeCertificado(ref string nome, ref string msgResultado)
         {
-            X509Certificate2 cert = Comum.PegaCertificado("");
-            if (cert == null)
-            {
-                msgResultado = "PegaNomeCertificado: nenhum certificado digital válido foi localizado.";
-                return 2;
-            }
-            nome = cert.Subject;
-            return 0;
+            return Comum.PegaNomeCertificado(ref nome, out msgResultado) ? 0 : 2;
         }
 
         /// <summary>

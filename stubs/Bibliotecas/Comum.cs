@@ -28,6 +28,22 @@ namespace Bibliotecas
         }
 
         /// <summary>
+        /// Nome (Subject) do certificado válido, com chave privada, emitido mais recentemente.
+        /// </summary>
+        internal static bool PegaNomeCertificado(ref string nome, out string msgResultado)
+        {
+            X509Certificate2 cert = PegaCertificado("");
+            if (cert == null)
+            {
+                msgResultado = "PegaNomeCertificado: nenhum certificado digital válido foi localizado.";
+                return false;
+            }
+            nome = cert.Subject;
+            msgResultado = "Certificado digital localizado.";
+            return true;
+        }
+
+        /// <summary>
         /// Certificados do repositório "My" do usuário atual; com nome, os que têm o nome no
         /// Subject, sem nome, os válidos (com chave privada e dentro da validade). O emitido mais
         /// recentemente vem primeiro.

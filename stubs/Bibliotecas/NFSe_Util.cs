@@ -76,15 +76,7 @@ namespace NFSe_Util
         /// </summary>
         public int PegaNomeCertificado(ref string nome, out string msgResultado)
         {
-            X509Certificate2 cert = Comum.PegaCertificado("");
-            if (cert == null)
-            {
-                msgResultado = "PegaNomeCertificado: nenhum certificado digital válido foi localizado.";
-                return 5403;
-            }
-            nome = cert.Subject;
-            msgResultado = "Certificado digital localizado.";
-            return 5400;
+            return Comum.PegaNomeCertificado(ref nome, out msgResultado) ? 5400 : 5403;
         }
 
         public string GerarNFSeEnvio_v2(string cdMunic, string certificado, int tpAmb, string versao, ref string xml, out int cStat, out string msgResultado,
