@@ -48,11 +48,6 @@ namespace ServidorWS
             new Thread(Atender) { IsBackground = true }.Start();
         }
 
-        public void Parar()
-        {
-            listener.Close();
-        }
-
         private void Atender()
         {
             while (listener.IsListening)
