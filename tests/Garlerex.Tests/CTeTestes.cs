@@ -20,7 +20,7 @@ namespace Garlerex.Tests
         {
             string recibo, msg, dh, dados;
             int cdRetorno;
-            Assert.False(new Enviar().EnviarCTe(Arquivo(CTE), "SP", out recibo, "", "", "", "", LICENCA, out msg, out cdRetorno, out dh, "4.00", out dados, true, ""));
+            Assert.False(new Enviar().EnviarCTe(Arquivo(CTE), "SP", out recibo, "", "", "", "", LICENCA, out msg, out cdRetorno, out dh, "4.00", out dados, true, null));
             Assert.Equal(Recusa("CTeEnviar: ", "CTeLibrary"), msg);
             Assert.Equal(-10, cdRetorno);
 
@@ -55,6 +55,14 @@ namespace Garlerex.Tests
             XElement ret = XElement.Parse(parametros);
             Assert.Equal("-10", (string)ret.Element("cStat"));
             Assert.Equal(Recusa("", "CTeLibrary"), (string)ret.Element("msgResultado"));
+
+            // Quebra de linha depois da declaração, e sem o arquivo de destino: a recusa também chega.
+            foreach (string variante in new[] { entrada.Replace("?><Param>", "?>\n<Param>"), entrada.Replace("<arquivoDestino>" + destino + "</arquivoDestino>", "") })
+            {
+                parametros = variante;
+                Assert.False(new EnviarIE().CTeEnviarIE(ref parametros));
+                Assert.Equal("-10", (string)XElement.Parse(parametros).Element("cStat"));
+            }
 
             parametros = entrada.Replace("<tpMotivo>1</tpMotivo>", "<tpMotivo>4</tpMotivo><xJustMotivo>curta</xJustMotivo>");
             Assert.False(new EnviarIE().CTeEnviarIE(ref parametros));

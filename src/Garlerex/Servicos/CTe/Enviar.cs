@@ -34,7 +34,7 @@ namespace Garlerex.Servicos.CTe
             int ambiente;
 
             arquivoXMLPath = arquivoXMLPath.Trim();
-            arquivoAutorizado = arquivoAutorizado.Trim();
+            arquivoAutorizado = arquivoAutorizado?.Trim();
             licencaDLL = licencaDLL.Trim();
             siglaWS = siglaWS.Trim();
 

@@ -17,8 +17,7 @@ namespace Garlerex.Servicos.CTe
 
         /// <summary>
         /// Returns false on any early stop and true once the web service has been called. In both
-        /// cases the outcome is in cStat and msgResultado, serialized back into XmlvParams, except
-        /// on the image-encoding exit.
+        /// cases the outcome is in cStat and msgResultado, serialized back into XmlvParams.
         /// </summary>
         public Boolean CTeEnviarIE(ref string XmlvParams)
         {
@@ -79,11 +78,13 @@ namespace Garlerex.Servicos.CTe
             {
                 // o campo hashTentativaEntrega deve ser o SHA1 da chCTe concatenada com a imagem da entrega
                 string imageTentativaEntregaBase64 = cte.encodeBase64(vParams.pathImageTentativaEntregaHash, ref vParams.cStat, ref vParams.msgResultado);
-                // 7340 is the status encodeBase64 uses for success. On any other value the method
-                // returns without copying vParams back into XmlvParams, so the caller sees its own
-                // input unchanged.
+                // 7340 is the status encodeBase64 uses for success. Any other value stops here, with
+                // the encoder's status and message written back into XmlvParams.
                 if (vParams.cStat != 7340)
+                {
+                    XmlvParams = ConverteToXML(vParams);
                     return false;
+                }
                 // Example: a 44-digit key followed directly by the base64 text of the image is
                 // hashed as a single string, with no separator.
                 hashTentativaEntrega = cte.calcSha1(vParams.chCTe + imageTentativaEntregaBase64);
@@ -129,15 +130,14 @@ namespace Garlerex.Servicos.CTe
             string xJustMotivo, string pathArqGerarhashTentativaEntrega, string chsNFeEntrega, ref string msgResultado, string nProtCTe, ref int cStat)
         {
 
-            // An empty arqRetorno skips the directory check. The EndsWith below would then throw
-            // if it is null.
+            // An empty or missing arqRetorno skips both file-name checks.
             if (!string.IsNullOrEmpty(arqRetorno) && !System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(arqRetorno)))
             {
                 msgResultado = NOME_FUNCAO + " impossível criar o arquivo " + arqRetorno + ". Verifique se o caminho é válido e/ou se tem permissão de gravação!";
                 cStat = -3;
                 return true;
             }
-            else if (arqRetorno.EndsWith("\\"))
+            else if (arqRetorno != null && arqRetorno.EndsWith("\\"))
             {
                 msgResultado = NOME_FUNCAO + " nome do arquivo " + arqRetorno + " não é válido.";
                 cStat = -3;
@@ -258,9 +258,8 @@ namespace Garlerex.Servicos.CTe
         };
 
         /// <summary>
-        /// Expects the parameter element to be the document's second top-level node. Typically that
-        /// means an XML declaration first and then the root, so input without a declaration reads
-        /// the wrong node.
+        /// Reads the parameters from the document's root element, with or without an XML
+        /// declaration before it.
         /// </summary>
         private tParams TraformarStringXmlToStruct(string paramsXml)
         {
@@ -274,8 +273,7 @@ namespace Garlerex.Servicos.CTe
             doc.LoadXml(paramsXml);
 
             //Acessar o nó raiz da estrutura XML document
-            XmlNode rootNode = doc.FirstChild;
-            XmlNode paramNode = rootNode.NextSibling;
+            XmlNode paramNode = doc.DocumentElement;
             string nome, valor;
 
             for (int i = 0; i < paramNode.ChildNodes.Count; i++)
