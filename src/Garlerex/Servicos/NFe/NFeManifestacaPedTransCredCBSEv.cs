@@ -125,22 +125,16 @@ namespace Garlerex.Servicos.NFe
                 msgResultado = NOME_FUNCAO + " o código de tipo de ambiente não é válida.";
                 return (true);
             }
-            // Returns false, so a bad path is only a warning and the acceptance check below is
-            // never reached.
+            // A bad path is only a warning: the acceptance check below still runs.
             if (String.IsNullOrEmpty(pathXMLRetEvento) || !pathXMLRetEvento.ToUpper().EndsWith(".XML"))
             {
                 msgResultado = NOME_FUNCAO + " local onde o arquivo XML será salvo não foi informado ou não é válido.";
-                return (false);
             }
-
             //validar pastas de salvar, tem que existir
-            if (!System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(pathXMLRetEvento)))
+            else if (!System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(pathXMLRetEvento)))
             {
                 msgResultado = NOME_FUNCAO + " o diretório '" + System.IO.Path.GetDirectoryName(pathXMLRetEvento) + "' informado não foi localizado.";
-                return (false);
             }
-            // Reached only when the path and folder are valid, since the checks above return
-            // early.
             if(indAceitacao!="0" && indAceitacao !="1")
             {
                 msgResultado = NOME_FUNCAO + " o indicador de concordância não é válida. Informe 0-Não aceite ou 1-Aceite.";
