@@ -37,6 +37,9 @@ namespace Garlerex.Tests
 
             Assert.False(new GeraLoteRPSV203().GerarLoteRPSV203("3550407", Arquivo(RPS), "SIL", ref cert, destino, "L7", out xml, out msg, out cStat, out msgGrav, out cStatGrav));
             Assert.Equal(-3, cStat);
+
+            // Um RPS que começa pela declaração XML também vira lote.
+            Assert.True(new GeraLoteRPSV203().GerarLoteRPSV203("3550407", Arquivo("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\r\n" + RPS), "SIL", ref cert, destino, "7", out xml, out msg, out cStat, out msgGrav, out cStatGrav), msg);
         }
 
         [Theory]
@@ -126,6 +129,14 @@ namespace Garlerex.Tests
             Assert.Equal(Recusa("NFSeConsultarServicoTomado: ", "NFSeLibrary"), (string)ret.Element("MsgResultado"));
             Assert.Equal("2026-12-01", (string)ret.Element("DataInicialEmissao"));
 
+            // Com quebra de linha depois da declaração, e a própria saída (sem declaração) de volta.
+            xml = string.Format(parametros, CNPJ).Replace("?><Param>", "?>\r\n<Param>");
+            for (int i = 0; i < 2; i++)
+            {
+                new ConsultaNFSeServicoTomado().ConsultarNFSeServicoTomado(ref xml);
+                Assert.Equal(Recusa("NFSeConsultarServicoTomado: ", "NFSeLibrary"), (string)XElement.Parse(xml).Element("MsgResultado"));
+            }
+
             xml = string.Format(parametros, "11222333000182");
             new ConsultaNFSeServicoTomado().ConsultarNFSeServicoTomado(ref xml);
             ret = XElement.Parse(xml);
@@ -150,6 +161,7 @@ namespace Garlerex.Tests
             if (municipio == "3506003")
                 pedido = Assinar(pedido);
             string ret = Resposta(new ServicosNFSe().NFSeCancelaNFSe(municipio, pedido, out msg, out cStat, CERTIFICADO, "2.03", 2, "", "", "", LICENCA), "CancelarNfseResult");
+            Assert.Equal(municipio == "3506003" ? 0 : 1001, cStat);
             string dataHora = ManipulaXML.BuscaConteudoTag(ret, "DataHora", "Confirmacao");
             Assert.Equal(DateTime.Now.ToString("yyyy-MM-dd"), dataHora.Substring(0, 10));
             Assert.Equal(dataHora, ManipulaXML.BuscaConteudoTag(ConsultarNfse(municipio, nota), "DataHora", "Confirmacao"));

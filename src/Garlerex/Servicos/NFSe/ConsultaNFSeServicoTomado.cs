@@ -237,9 +237,8 @@ namespace Garlerex.Servicos.NFSe
         }
 
         /// <summary>
-        /// Expects an XML declaration followed by the parameter element. The code takes the second
-        /// top-level node, so a document with no declaration reads the wrong node. Unknown element
-        /// names are ignored, and missing ones stay null.
+        /// Reads the parameter element, the document's root, with or without an XML declaration
+        /// before it. Unknown element names are ignored, and missing ones stay null.
         /// </summary>
         private tParams TraformarStringXmlToStruct(String paramsXml)
         {
@@ -248,12 +247,11 @@ namespace Garlerex.Servicos.NFSe
             String valor;
 
             XmlDocument xDoc = new XmlDocument();
-            // Whitespace is preserved so the node positions match the raw text. InnerText is
+            // Whitespace nodes are kept as children, but their names match no case. InnerText is
             // trimmed afterwards anyway.
             xDoc.PreserveWhitespace = true;
             xDoc.LoadXml(paramsXml);
-            XmlNode xNodeRoot = xDoc.FirstChild;
-            XmlNode xNodeParam = xNodeRoot.NextSibling;
+            XmlNode xNodeParam = xDoc.DocumentElement;
 
             Int32 iValor;
             for (Int32 i = 0; i < xNodeParam.ChildNodes.Count; i++)
@@ -339,8 +337,7 @@ namespace Garlerex.Servicos.NFSe
                     new System.Xml.Linq.XElement("Senha", vParams.Senha),
                     new System.Xml.Linq.XElement("Licenca", vParams.Licenca)
                     ));
-            // XDocument.ToString omits the XML declaration. Because of that, the returned text
-            // does not meet the parser's expectation of a declaration first.
+            // XDocument.ToString omits the XML declaration, which the parser does not need.
             return xmlDoc.ToString();
         }
 

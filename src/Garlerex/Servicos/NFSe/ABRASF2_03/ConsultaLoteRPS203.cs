@@ -134,8 +134,16 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
             }
 
             // The lot number parsed from the response is discarded. The message list and the
-            // situation are overwritten with what the response contains.
-            TrataRetornoConsultarLoteRPS203(xmlResposta, out nroLote, out listaMensagemRetorno, out situacaoRPS);
+            // situation are overwritten with what the response contains. With no response, or one
+            // that is not XML, the query failed.
+            try
+            {
+                TrataRetornoConsultarLoteRPS203(xmlResposta, out nroLote, out listaMensagemRetorno, out situacaoRPS);
+            }
+            catch (XmlException)
+            {
+                return false;
+            }
 
             return true;
         }
@@ -171,9 +179,8 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
                 return true;
             }
 
-            // This check does not accept an empty CNPJ/CPF even when an IM is given. The earlier
-            // check therefore passes only when both values are present.
-            if (!(CNPJCPFPrestador.Length == 14 || CNPJCPFPrestador.Length == 11))
+            // An empty CNPJ/CPF is accepted when an IM is given, as the earlier check allows.
+            if (CNPJCPFPrestador != "" && !(CNPJCPFPrestador.Length == 14 || CNPJCPFPrestador.Length == 11))
             {
                 cStat = -5;
                 msgResultado = NOME_FUNCAO + " CNPJ/CPF do prestador não é válido (" + CNPJCPFPrestador + ").";
@@ -221,34 +228,32 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
             situacaoRPS = ManipulaXML.BuscaConteudoTag(XMLret, "SituacaoLoteRps", "ConsultarLoteRpsResposta");
 
             var xRetorno = new XmlDocument();
-            // A response that is not well-formed XML throws here. The exception reaches the
-            // caller.
+            // A response that is not well-formed XML throws here. The caller catches it.
             xRetorno.LoadXml(XMLret);
 
             var nNFSe = xRetorno.GetElementsByTagName("CompNfse");
             listaMesagem.Clear();
             foreach (XmlElement element in nNFSe)
             {
-                listaMesagem.Append(element.InnerXml);
-                // The separator is added after every element once there is more than one, so two
-                // invoices give "a|b|", with a trailing bar.
-                if (nNFSe.Count > 1)
+                // Items are separated by "|", so two invoices give "a|b".
+                if (listaMesagem.Length > 0)
                     listaMesagem.Append("|");
+                listaMesagem.Append(element.InnerXml);
             }
             if (nNFSe.Count > 0)
                 listaNFSe = listaMesagem.ToString();
 
             // ListaMensagemAlertaRetorno
             nNFSe = null;
-            // Alerts come first, then ordinary messages, then lot messages. Each group is appended
-            // to what came before it, separated by "|".
-            nNFSe = xRetorno.GetElementsByTagName("ListaMensagemAlertaRetorno");
+            // Alerts come first, then ordinary messages, then lot messages, each message of each
+            // list read. Each group is appended to what came before it, separated by "|".
+            nNFSe = xRetorno.SelectNodes("//*[local-name()='ListaMensagemAlertaRetorno']/*");
             listaMesagem.Clear();
             foreach (XmlElement element in nNFSe)
             {
-                listaMesagem.Append(Garlerex.Util.ManipulaXML.BuscaConteudoTag(element.OuterXml, "Codigo", "MensagemRetorno") + "|" + Garlerex.Util.ManipulaXML.BuscaConteudoTag(element.OuterXml, "Mensagem", "MensagemRetorno"));
-                if (nNFSe.Count > 1)
+                if (listaMesagem.Length > 0)
                     listaMesagem.Append("|");
+                listaMesagem.Append(Garlerex.Util.ManipulaXML.BuscaConteudoTag(element.OuterXml, "Codigo", element.LocalName) + "|" + Garlerex.Util.ManipulaXML.BuscaConteudoTag(element.OuterXml, "Mensagem", element.LocalName));
             }
             if (nNFSe.Count > 0)
             {
@@ -263,13 +268,13 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
 
             // ListaMensagemRetorno
             nNFSe = null;
-            nNFSe = xRetorno.GetElementsByTagName("ListaMensagemRetorno");
+            nNFSe = xRetorno.SelectNodes("//*[local-name()='ListaMensagemRetorno']/*");
             listaMesagem.Clear();
             foreach (XmlElement element in nNFSe)
             {
-                listaMesagem.Append(Garlerex.Util.ManipulaXML.BuscaConteudoTag(element.OuterXml, "Codigo", "MensagemRetorno") + "|" + Garlerex.Util.ManipulaXML.BuscaConteudoTag(element.OuterXml, "Mensagem", "MensagemRetorno"));
-                if (nNFSe.Count > 1)
+                if (listaMesagem.Length > 0)
                     listaMesagem.Append("|");
+                listaMesagem.Append(Garlerex.Util.ManipulaXML.BuscaConteudoTag(element.OuterXml, "Codigo", element.LocalName) + "|" + Garlerex.Util.ManipulaXML.BuscaConteudoTag(element.OuterXml, "Mensagem", element.LocalName));
             }
             if (nNFSe.Count > 0)
             {
@@ -285,13 +290,13 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
 
             // ListaMensagemRetornoLote
             nNFSe = null;
-            nNFSe = xRetorno.GetElementsByTagName("ListaMensagemRetornoLote");
+            nNFSe = xRetorno.SelectNodes("//*[local-name()='ListaMensagemRetornoLote']/*");
             listaMesagem.Clear();
             foreach (XmlElement element in nNFSe)
             {
-                listaMesagem.Append(Garlerex.Util.ManipulaXML.BuscaConteudoTag(element.OuterXml, "Codigo", "MensagemRetorno") + "|" + Garlerex.Util.ManipulaXML.BuscaConteudoTag(element.OuterXml, "Mensagem", "MensagemRetorno"));
-                if (nNFSe.Count > 1)
+                if (listaMesagem.Length > 0)
                     listaMesagem.Append("|");
+                listaMesagem.Append(Garlerex.Util.ManipulaXML.BuscaConteudoTag(element.OuterXml, "Codigo", element.LocalName) + "|" + Garlerex.Util.ManipulaXML.BuscaConteudoTag(element.OuterXml, "Mensagem", element.LocalName));
             }
             if (nNFSe.Count > 0)
             {

@@ -117,14 +117,13 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
             string InnerLote = "";
             if (CNPJPrestador.Length == 14)
             {
-                // lote is used both as the LoteRps Id and as NumeroLote. The whole RPS document's
-                // InnerXml, including any XML declaration it has, is placed inside the Rps
-                // element.
+                // lote is used both as the LoteRps Id and as NumeroLote. The RPS document's root
+                // element, without any XML declaration it has, is placed inside the Rps element.
                 InnerLote = "<?xml version=\"1.0\" encoding=\"UTF-8\" ?><EnviarLoteRpsEnvio xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><LoteRps Id = \"" + lote.Trim() + "\" versao=\"2.03\">" +
                             "<NumeroLote>" + lote.Trim() + "</NumeroLote><CpfCnpj><Cnpj>" + CNPJPrestador + "</Cnpj></CpfCnpj>" +
                                                     (inscrMunicipalPrestador == "" ? "" : "<InscricaoMunicipal>" + inscrMunicipalPrestador + "</InscricaoMunicipal>") +
                                                     "<QuantidadeRps>1</QuantidadeRps>" +
-                                                    "<ListaRps><Rps>" + xmlRPS.InnerXml + "</Rps></ListaRps></LoteRps></EnviarLoteRpsEnvio>";
+                                                    "<ListaRps><Rps>" + xmlRPS.DocumentElement.OuterXml + "</Rps></ListaRps></LoteRps></EnviarLoteRpsEnvio>";
             }
             else if (CNPJPrestador.Length == 11)
             {
@@ -132,7 +131,7 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
                             "<NumeroLote>" + lote.Trim() + "</NumeroLote><CpfCnpj><Cpf>" + CNPJPrestador + "</Cpf></CpfCnpj>" +
                                                     (inscrMunicipalPrestador == "" ? "" : "<InscricaoMunicipal>" + inscrMunicipalPrestador + "</InscricaoMunicipal>") +
                                                     "<QuantidadeRps>1</QuantidadeRps>" +
-                                                    "<ListaRps><Rps>" + xmlRPS.InnerXml + "</Rps></ListaRps></LoteRps></EnviarLoteRpsEnvio>";
+                                                    "<ListaRps><Rps>" + xmlRPS.DocumentElement.OuterXml + "</Rps></ListaRps></LoteRps></EnviarLoteRpsEnvio>";
             }
 
             XmlDocument xmlLote = new XmlDocument();

@@ -15,8 +15,8 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
     class Servicos
     {
         /// <summary>
-        /// Returns the webservice XML; cStat starts at -9999 and is overwritten by the request, -1
-        /// without certificate, -5 for a bad environment, -8 for an unsupported city.
+        /// Returns the webservice XML; cStat starts at -9999 and is overwritten by the request (0
+        /// for Bauru), -1 without certificate, -5 for a bad environment, -8 for an unsupported city.
         /// </summary>
         internal string NFSeCancelaNFSe(string cdMunicipio, string XML, out string msgResultado, out int cStat, string certificado, string versaoDados, int tpAmbiente, string proxy, string usuario, string senha, string licencaDll)
         {
@@ -86,10 +86,16 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
                     // configured by ConfigWSBauru.
                     case "3506003": //Prefeitura de Bauru
                         
-                        // ConfigWSBauru returns null for an environment other than 1 or 2, and the
-                        // call on the next line then throws, since this method has no catch.
+                        // ConfigWSBauru returns null for an environment other than 1 or 2.
                         WSBauruSP.Abrasf23 ws = (WSBauruSP.Abrasf23)ConfigWSBauru(proxy, usuario, senha, tpAmbiente);
+                        if (ws == null)
+                        {
+                            cStat = -5;
+                            msgResultado = "parâmetro iTpAmbiente inválido.";
+                            return "";
+                        }
                         retXml = ws.cancelarNfse(XML);
+                        cStat = 0;
                         break;
                     default:
                         msgResultado = "Munícípio (" + cdMunicipio + ") não é suportado.";
@@ -164,6 +170,12 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
                             
 
                             WSBauruSP.Abrasf23 ws = (WSBauruSP.Abrasf23)ConfigWSBauru(proxy, usuario, senha, tpAmbiente);
+                            if (ws == null)
+                            {
+                                cStat = -5;
+                                msgResultado = "parâmetro iTpAmbiente inválido.";
+                                return "";
+                            }
                             retXml = ws.recepcionarLoteRps(XML);
 
                             break;
@@ -386,6 +398,12 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
                         break;
                     case "3506003":
                         WSBauruSP.Abrasf23 ws = (WSBauruSP.Abrasf23)ConfigWSBauru(proxy, usuario, senha, tpAmbiente);
+                        if (ws == null)
+                        {
+                            cStat = -5;
+                            msgResultado = "parâmetro iTpAmbiente inválido.";
+                            return retXml;
+                        }
                         retXml = ws.consultarLoteRps(XMLConsulta);
                         // int.Parse throws when the tag is absent or not numeric; the catch below
                         // turns that into cStat -6, while retXml keeps the response.
@@ -413,8 +431,8 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
         }
 
         /// <summary>
-        /// Builds the Bauru proxy client; returns null when tpAmbiente is neither 1 nor 2, and
-        /// callers cast and use it without a check.
+        /// Builds the Bauru proxy client; returns null when tpAmbiente is neither 1 nor 2, which
+        /// callers report as cStat -5.
         /// </summary>
         private object ConfigWSBauru(string proxy, string usuario, string senha, int tpAmbiente)
         {

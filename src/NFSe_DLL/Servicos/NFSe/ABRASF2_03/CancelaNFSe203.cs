@@ -9,8 +9,8 @@ using Garlerex.Util;
 namespace NFSe_DLL.Servicos.NFSe.ABRASF2_03
 {
     /// <summary>
-    /// Cancels an issued NFS-e under ABRASF 2.03; the bool result only says whether the request
-    /// reached the webservice, so callers must read cStat (53000 on success, -10 when no
+    /// Cancels an issued NFS-e under ABRASF 2.03; the bool result only says whether the webservice
+    /// gave a readable reply, so callers must read cStat (53000 on success, -10 when no
     /// cancellation date came back).
     /// </summary>
     public class CancelaNFSe203
@@ -136,8 +136,16 @@ namespace NFSe_DLL.Servicos.NFSe.ABRASF2_03
             xmlRetWs = servico.NFSeCancelaNFSe(cdMunicipio, msgDados, out msgResultado, out cStat, certificado, versaoXML, tpAmbiente, proxy, usuario, senha, cdLicenca);
 
             // The reply may be trimmed of its SOAP envelope here, so xmlRetWs holds the unwrapped
-            // result afterwards.
-            TrataRetornoCancelarNFSe203(ref xmlRetWs, out listaMensagemRetorno, out dhCancelamento);
+            // result afterwards. With no reply, or one that is not XML, the call's own cStat and
+            // message are returned.
+            try
+            {
+                TrataRetornoCancelarNFSe203(ref xmlRetWs, out listaMensagemRetorno, out dhCancelamento);
+            }
+            catch (XmlException)
+            {
+                return false;
+            }
 
             // Success is judged only by the presence of Confirmacao/DataHora, not by the transport
             // status returned by the service.
@@ -203,8 +211,8 @@ namespace NFSe_DLL.Servicos.NFSe.ABRASF2_03
         /// </summary>
         private void TrataRetornoCancelarNFSe203(ref string XMLret, out string listaMsgRetorno, out string dhCancelamento)
         {
-            // Reads the cancellation reply: the date from Confirmacao/DataHora and each
-            // ListaMensagemRetorno as "Codigo|Mensagem".
+            // Reads the cancellation reply: the date from Confirmacao/DataHora and each message of
+            // ListaMensagemRetorno as "Codigo|Mensagem", the messages separated by "|".
             listaMsgRetorno = "";
             dhCancelamento = "";
 
@@ -217,20 +225,17 @@ namespace NFSe_DLL.Servicos.NFSe.ABRASF2_03
             dhCancelamento = ManipulaXML.BuscaConteudoTag(XMLret, "DataHora", "Confirmacao");
 
             XmlDocument doc = new XmlDocument();
-            // LoadXml throws on a reply that is not well-formed XML; nothing here catches it.
+            // LoadXml throws on a reply that is not well-formed XML; the caller catches it.
             doc.LoadXml(XMLret);
 
 
-            XmlNodeList lstMsgRetorno = doc.GetElementsByTagName("ListaMensagemRetorno");
+            XmlNodeList lstMsgRetorno = doc.SelectNodes("//*[local-name()='ListaMensagemRetorno']/*");
             sb.Clear();
             foreach (XmlElement element in lstMsgRetorno)
             {
-                sb.Append(ManipulaXML.BuscaConteudoTag(element.OuterXml, "Codigo", "MensagemRetorno") + "|" + ManipulaXML.BuscaConteudoTag(element.OuterXml, "Mensagem", "MensagemRetorno"));
-
-                // With more than one list a "|" is also added after the last entry, so two lists
-                // give "c1|m1|c2|m2|".
-                if (lstMsgRetorno.Count > 1)
+                if (sb.Length > 0)
                     sb.Append("|");
+                sb.Append(ManipulaXML.BuscaConteudoTag(element.OuterXml, "Codigo", "MensagemRetorno") + "|" + ManipulaXML.BuscaConteudoTag(element.OuterXml, "Mensagem", "MensagemRetorno"));
             }
 
             if (lstMsgRetorno.Count > 0)

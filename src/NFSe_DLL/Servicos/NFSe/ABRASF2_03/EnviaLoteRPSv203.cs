@@ -55,10 +55,10 @@ namespace NFSe_DLL.Servicos.NFSe.ABRASF2_03
             }
 
 
-             // Returns true when the input is invalid; its messages set no cdResultado, so the
-             // license status stays in that field.
+             // Returns true when the input is invalid; cdResultado is then -5.
              if (ValidaRPSv203Assinc("NFSeEnviaLoteRPSv203: ", arquivoEntrada, arquivoResposta, tpAmbiente, ref msgResultado))
              {
+                cdResultado = -5;
                 return "";
              }
 
@@ -219,11 +219,10 @@ namespace NFSe_DLL.Servicos.NFSe.ABRASF2_03
             sb.Clear();
             foreach (XmlElement element in lstMsgRetorno)
             {
-                sb.Append(ManipulaXML.BuscaConteudoTag(element.OuterXml, "Codigo", "MensagemRetorno") + "|" + ManipulaXML.BuscaConteudoTag(element.OuterXml, "Mensagem", "MensagemRetorno"));
-
-                // With more than one message a "|" also follows the last one.
-                if (lstMsgRetorno.Count > 1)
+                // The messages are separated by "|", with none after the last one.
+                if (sb.Length > 0)
                     sb.Append("|");
+                sb.Append(ManipulaXML.BuscaConteudoTag(element.OuterXml, "Codigo", "MensagemRetorno") + "|" + ManipulaXML.BuscaConteudoTag(element.OuterXml, "Mensagem", "MensagemRetorno"));
             }
             if (lstMsgRetorno.Count > 0)
                 listaMsgRetorno = sb.ToString();

@@ -89,6 +89,7 @@ namespace NFSe_DLL.Servicos.NFSe.ABRASF2_03
             // pathRet is optional, but when it is given its folder must already exist.
             if (ValidaEnviaLoteRPSv203SSincrono("NFSeEnviaLoteRPSSincrono_V2: ", pathEntr, amb, ref msgResult, pathRet))
             {
+                cdResult = -5;
                 return false;
             }
 
@@ -139,8 +140,17 @@ namespace NFSe_DLL.Servicos.NFSe.ABRASF2_03
 
 
             // The returned string is the reply without its SOAP envelope, and that is what gets
-            // saved to pathRet.
-            string retorno = TrataRetornoEnviaLoteRPSv203SSincrono(retSoapReceb, out lsNFSe, out lsMsgAlertaRet, out lsMsgRet, out lsMsgRetLote, out dtReceb, out prot, out nrNFSe);
+            // saved to pathRet; the lot number is not returned. A reply that is not XML keeps the
+            // call's own cdResult and message.
+            string retorno;
+            try
+            {
+                retorno = TrataRetornoEnviaLoteRPSv203SSincrono(retSoapReceb, out lsNFSe, out lsMsgAlertaRet, out lsMsgRet, out lsMsgRetLote, out dtReceb, out prot, out string nrLote);
+            }
+            catch (XmlException)
+            {
+                return false;
+            }
             string msgResultgrav = "";
 
             // A failed save sets cdGrav to -2 and returns false even though the service has
@@ -165,10 +175,9 @@ namespace NFSe_DLL.Servicos.NFSe.ABRASF2_03
                 prot = ManipulaXML.BuscaConteudoTag(lsNFSe, "CodigoVerificacao", "InfNfse");
                 nrNFSe = ManipulaXML.BuscaConteudoTag(lsNFSe, "Numero", "InfNfse");
             }
-
-            // This check runs after the one above, so a successful send ends with cdResult 0, not
-            // 5000.
-            if (!string.IsNullOrEmpty(dtReceb) || !string.IsNullOrEmpty(prot))
+            // Without an NFS-e, a reply with a date or protocol and no error messages ends with
+            // cdResult 0.
+            else if ((!string.IsNullOrEmpty(dtReceb) || !string.IsNullOrEmpty(prot)) && lsMsgRet == "" && lsMsgRetLote == "")
             {
                 cdResult = 0;
                 msgResult = "NFS-e emitida com sucesso.";
@@ -243,60 +252,55 @@ namespace NFSe_DLL.Servicos.NFSe.ABRASF2_03
 
             //NOTAS GERADAS
             XmlDocument doc = new XmlDocument();
-            // LoadXml throws on a reply that is not well-formed XML; nothing here catches it.
+            // LoadXml throws on a reply that is not well-formed XML; the caller catches it.
             doc.LoadXml(XMLret);
             XmlNodeList lstNFSe = doc.GetElementsByTagName("CompNfse");
             sb.Clear();
             foreach (XmlElement element in lstNFSe)
             {
-                sb.Append(element.InnerXml);
-
-                // With more than one NFS-e a trailing "|" is also added, so two notes give
-                // "n1|n2|".
-                if (lstNFSe.Count > 1)
+                // Items are separated by "|", so two notes give "n1|n2".
+                if (sb.Length > 0)
                     sb.Append("|");
+                sb.Append(element.InnerXml);
             }
             listaNFSe = sb.ToString();
 
 
             //AVISO DE ERRO
             lstNFSe = null;
-            lstNFSe = doc.GetElementsByTagName("ListaMensagemAlertaRetorno");
+            lstNFSe = doc.SelectNodes("//*[local-name()='ListaMensagemAlertaRetorno']/*");
             sb.Clear();
             foreach (XmlElement element in lstNFSe)
             {
-                sb.Append(ManipulaXML.BuscaConteudoTag(element.OuterXml, "Codigo", "MensagemRetorno") + "|" + ManipulaXML.BuscaConteudoTag(element.OuterXml, "Mensagem", "MensagemRetorno") + "|" + ManipulaXML.BuscaConteudoTag(element.OuterXml, "Correcao", "MensagemRetorno"));
-
-                if (lstNFSe.Count > 1)
+                if (sb.Length > 0)
                     sb.Append("|");
+                sb.Append(ManipulaXML.BuscaConteudoTag(element.OuterXml, "Codigo", element.LocalName) + "|" + ManipulaXML.BuscaConteudoTag(element.OuterXml, "Mensagem", element.LocalName) + "|" + ManipulaXML.BuscaConteudoTag(element.OuterXml, "Correcao", element.LocalName));
             }
             msgAlertaRetorno = sb.ToString();
 
 
             //MENSAGEM DE RETORNO
             lstNFSe = null;
-            lstNFSe = doc.GetElementsByTagName("ListaMensagemRetorno");
+            lstNFSe = doc.SelectNodes("//*[local-name()='ListaMensagemRetorno']/*");
             sb.Clear();
             foreach (XmlElement element in lstNFSe)
             {
-                sb.Append(ManipulaXML.BuscaConteudoTag(element.OuterXml, "Codigo", "MensagemRetorno") + "|" + ManipulaXML.BuscaConteudoTag(element.OuterXml, "Mensagem", "MensagemRetorno") + "|" + ManipulaXML.BuscaConteudoTag(element.OuterXml, "Correcao", "MensagemRetorno"));
-
-                if (lstNFSe.Count > 1)
+                if (sb.Length > 0)
                     sb.Append("|");
+                sb.Append(ManipulaXML.BuscaConteudoTag(element.OuterXml, "Codigo", element.LocalName) + "|" + ManipulaXML.BuscaConteudoTag(element.OuterXml, "Mensagem", element.LocalName) + "|" + ManipulaXML.BuscaConteudoTag(element.OuterXml, "Correcao", element.LocalName));
             }
             listaMsgRetorno = sb.ToString();
 
 
             //ERRO GERADO NO LOTE
             lstNFSe = null;
-            lstNFSe = doc.GetElementsByTagName("ListaMensagemRetornoLote");
+            lstNFSe = doc.SelectNodes("//*[local-name()='ListaMensagemRetornoLote']/*");
             sb.Clear();
             foreach (XmlElement element in lstNFSe)
             {
-                sb.Append(ManipulaXML.BuscaConteudoTag(element.OuterXml, "Codigo", "MensagemRetorno") + "|" + ManipulaXML.BuscaConteudoTag(element.OuterXml, "Mensagem", "MensagemRetorno") + "|" + ManipulaXML.BuscaConteudoTag(element.OuterXml, "Correcao", "MensagemRetorno"));
-
-                if (lstNFSe.Count > 1)
+                if (sb.Length > 0)
                     sb.Append("|");
+                sb.Append(ManipulaXML.BuscaConteudoTag(element.OuterXml, "Codigo", element.LocalName) + "|" + ManipulaXML.BuscaConteudoTag(element.OuterXml, "Mensagem", element.LocalName) + "|" + ManipulaXML.BuscaConteudoTag(element.OuterXml, "Correcao", element.LocalName));
             }
             listaMSgRetornoLote = sb.ToString();
 
