@@ -158,7 +158,7 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
         /// <summary>
         /// Returns true only when the response cannot be loaded as XML. Several issued notes are
         /// joined with "|", and every message becomes "Codigo|Mensagem", so a list of two alerts
-        /// reads "C1|M1|C2|M2|".
+        /// reads "C1|M1|C2|M2".
         /// </summary>
         private bool TrataRetornoConsultarNfseServicoPrestado203(string XMLret, out string listaNFSe, out string listaMensagemRetorno, out string dhCancelamento)
         {
@@ -192,12 +192,10 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
                 conv.Clear();
                 foreach (System.Xml.XmlElement el1 in nfse2)
                 {
-                    conv.Append(el1.InnerXml);
-
-                    // The separator is added after every element, including the last, whenever
-                    // there is more than one; a single element gets no separator.
-                    if (nfse2.Count > 1)
+                    // Items are separated by "|", so two notes give "n1|n2".
+                    if (conv.Length > 0)
                         conv.Append("|");
+                    conv.Append(el1.InnerXml);
                 }
                 if (nfse2.Count > 0)
                     listaNFSe = conv.ToString();
@@ -205,17 +203,17 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
                 //Pegar Informações de Alertas Retornados pela Prefeitura
                 nfse2 = null;
                 // Alerts, general messages and batch errors are all appended to the same list in
-                // this order, each group joined to what came before with "|".
-                nfse2 = xmldoc.GetElementsByTagName("ListaMensagemAlertaRetorno");
+                // this order, each message of each list read, each group joined to what came
+                // before with "|".
+                nfse2 = xmldoc.SelectNodes("//*[local-name()='ListaMensagemAlertaRetorno']/*");
 
                 conv.Clear();
                 foreach (System.Xml.XmlElement el1 in nfse2)
                 {
-                    conv.Append(ManipulaXML.BuscaConteudoTag(el1.OuterXml, "Codigo", "MensagemRetorno") +
-                                  "|" + ManipulaXML.BuscaConteudoTag(el1.OuterXml, "Mensagem", "MensagemRetorno"));
-
-                    if (nfse2.Count > 1)
+                    if (conv.Length > 0)
                         conv.Append("|");
+                    conv.Append(ManipulaXML.BuscaConteudoTag(el1.OuterXml, "Codigo", el1.LocalName) +
+                                  "|" + ManipulaXML.BuscaConteudoTag(el1.OuterXml, "Mensagem", el1.LocalName));
                 }
                 if (nfse2.Count > 0)
                 {
@@ -229,16 +227,15 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
 
                 //Pegar Informações de Retorno gerais e Erros pela Prefeitura
                 nfse2 = null;
-                nfse2 = xmldoc.GetElementsByTagName("ListaMensagemRetorno");
+                nfse2 = xmldoc.SelectNodes("//*[local-name()='ListaMensagemRetorno']/*");
 
                 conv.Clear();
                 foreach (System.Xml.XmlElement el1 in nfse2)
                 {
-                    conv.Append(ManipulaXML.BuscaConteudoTag(el1.OuterXml, "Codigo", "MensagemRetorno") +
-                                  "|" + ManipulaXML.BuscaConteudoTag(el1.OuterXml, "Mensagem", "MensagemRetorno"));
-
-                    if (nfse2.Count > 1)
+                    if (conv.Length > 0)
                         conv.Append("|");
+                    conv.Append(ManipulaXML.BuscaConteudoTag(el1.OuterXml, "Codigo", el1.LocalName) +
+                                  "|" + ManipulaXML.BuscaConteudoTag(el1.OuterXml, "Mensagem", el1.LocalName));
                 }
                 if (nfse2.Count > 0)
                 {
@@ -252,16 +249,15 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
 
                 //Pegar Informações de Erros Retornados pela Prefeitura
                 nfse2 = null;
-                nfse2 = xmldoc.GetElementsByTagName("ListaMensagemRetornoLote");
+                nfse2 = xmldoc.SelectNodes("//*[local-name()='ListaMensagemRetornoLote']/*");
 
                 conv.Clear();
                 foreach (System.Xml.XmlElement el1 in nfse2)
                 {
-                    conv.Append(ManipulaXML.BuscaConteudoTag(el1.OuterXml, "Codigo", "MensagemRetorno") +
-                                  "|" + ManipulaXML.BuscaConteudoTag(el1.OuterXml, "Mensagem", "MensagemRetorno"));
-
-                    if (nfse2.Count > 1)
+                    if (conv.Length > 0)
                         conv.Append("|");
+                    conv.Append(ManipulaXML.BuscaConteudoTag(el1.OuterXml, "Codigo", el1.LocalName) +
+                                  "|" + ManipulaXML.BuscaConteudoTag(el1.OuterXml, "Mensagem", el1.LocalName));
                 }
                 if (nfse2.Count > 0)
                 {

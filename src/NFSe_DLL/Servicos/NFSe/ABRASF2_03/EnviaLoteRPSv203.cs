@@ -111,7 +111,15 @@ namespace NFSe_DLL.Servicos.NFSe.ABRASF2_03
                 return "";
             }
 
-            TrataRetornoRPSv203Assin(retRPS, out listaMensagemRetorno, out dtRecebimento, out protocolo, out nrLote);
+            // A reply that is not XML keeps the call's own cdResultado and message.
+            try
+            {
+                TrataRetornoRPSv203Assin(retRPS, out listaMensagemRetorno, out dtRecebimento, out protocolo, out nrLote);
+            }
+            catch (XmlException)
+            {
+                return "";
+            }
 
             // Only while cdResultado is still the service call's 0 are the reply and the signed
             // input written; the input file is overwritten with the signed XML.
@@ -214,6 +222,7 @@ namespace NFSe_DLL.Servicos.NFSe.ABRASF2_03
                        
 
             XmlDocument doc = new XmlDocument();
+            // LoadXml throws on a reply that is not well-formed XML; the caller catches it.
             doc.LoadXml(XMLret);
             XmlNodeList lstMsgRetorno = doc.GetElementsByTagName("MensagemRetorno");
             sb.Clear();
