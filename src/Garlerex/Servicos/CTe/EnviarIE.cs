@@ -278,7 +278,7 @@ namespace Garlerex.Servicos.CTe
 
             for (int i = 0; i < paramNode.ChildNodes.Count; i++)
             {
-                nome = paramNode.ChildNodes[i].Name.ToString();
+                nome = paramNode.ChildNodes[i].Name;
                 valor = paramNode.ChildNodes[i].InnerText.Trim();
 
                 // Unknown tags are skipped. If a tag repeats, its last occurrence wins.

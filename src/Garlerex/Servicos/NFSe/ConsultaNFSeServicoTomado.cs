@@ -256,7 +256,7 @@ namespace Garlerex.Servicos.NFSe
             Int32 iValor;
             for (Int32 i = 0; i < xNodeParam.ChildNodes.Count; i++)
             {
-                nome = xNodeParam.ChildNodes[i].Name.ToString();
+                nome = xNodeParam.ChildNodes[i].Name;
                 valor = xNodeParam.ChildNodes[i].InnerText.Trim();
 
                 switch (nome)

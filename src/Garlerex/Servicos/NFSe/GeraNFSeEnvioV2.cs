@@ -110,7 +110,7 @@ namespace Garlerex.Servicos.NFSe
             {
                 // This message carries no function-name prefix. Path.GetDirectoryName returns an
                 // empty string for a bare file name, and the directory check then fails for it.
-                msgResultado = msgResultado = "Erro: o caminho, " + arquivoResposta + ", informado é inválido. Verifique o caminho informado!";
+                msgResultado = "Erro: o caminho, " + arquivoResposta + ", informado é inválido. Verifique o caminho informado!";
                 return true;
             }
 

@@ -79,7 +79,7 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
             if (cdMunicipio == "3550407")
             {
                 String cpfCnpjPrestador = (CNPJCPFPrestador == "" ? "" : "<Cnpj>" + CNPJCPFPrestador + "</Cnpj>");
-                String prestador = (cpfCnpjPrestador == "" ? "" : cpfCnpjPrestador) + (IMPrestador == "" ? "" : "<InscricaoMunicipal>" + IMPrestador + "</InscricaoMunicipal>");
+                String prestador = cpfCnpjPrestador + (IMPrestador == "" ? "" : "<InscricaoMunicipal>" + IMPrestador + "</InscricaoMunicipal>");
 
                 xmlEnviadoWs = "<ConsultarLoteRpsEnvio><Prestador>" + prestador + "</Prestador><Protocolo>" + protocolo + "</Protocolo></ConsultarLoteRpsEnvio>";
             }
@@ -88,7 +88,7 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
                 // A 14-digit document is sent as Cnpj. Any other length is sent as Cpf, which
                 // after validation means 11 digits.
                 String cpfCnpjPrestador = (CNPJCPFPrestador == "" ? "" : "<CpfCnpj>" + (CNPJCPFPrestador.Length == 14 ? "<Cnpj>" + CNPJCPFPrestador + "</Cnpj>" : "<Cpf>" + CNPJCPFPrestador + "</Cpf>") + "</CpfCnpj>");
-                String prestador = (cpfCnpjPrestador == "" ? "" : cpfCnpjPrestador) + (IMPrestador == "" ? "" : "<InscricaoMunicipal>" + IMPrestador + "</InscricaoMunicipal>");
+                String prestador = cpfCnpjPrestador + (IMPrestador == "" ? "" : "<InscricaoMunicipal>" + IMPrestador + "</InscricaoMunicipal>");
 
                 xmlEnviadoWs = "<ConsultarLoteRpsEnvio><Prestador>" + prestador + "</Prestador><Protocolo>" + protocolo + "</Protocolo></ConsultarLoteRpsEnvio>";
 

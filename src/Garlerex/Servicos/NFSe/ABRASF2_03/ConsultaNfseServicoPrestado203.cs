@@ -90,7 +90,7 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
 
             // Schemas are resolved relative to the application base directory, so the NFSe_Util
             // folder must be deployed beside the binaries.
-            string path = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory).ToString();
+            string path = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
             string pathSchema = path + "\\NFSe_Util\\NFSe_Schemas\\2.03\\nfse_v2-03-2016.xsd";
 
             // The request body is validated against the 2.03 schema before sending; on failure the

@@ -148,7 +148,7 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
                 return false;
             }
 
-            string path = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory).ToString();
+            string path = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
             string pathSchema = path + "\\NFSe_Util\\NFSe_Schemas\\2.03\\nfse_v2-03-2016.xsd";
             if (ManipulaXML.ValidaXMLSchema(pathSchema, "http://www.abrasf.org.br/nfse.xsd", InnerLote, out msgResultado, out cStat))
             {

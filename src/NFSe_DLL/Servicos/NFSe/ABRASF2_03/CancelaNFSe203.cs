@@ -101,14 +101,14 @@ namespace NFSe_DLL.Servicos.NFSe.ABRASF2_03
             if (cdMunicipio == "3550407")
             {
                 requisicaoCancelar = "<Pedido><InfPedidoCancelamento Id = \"" + nrNFSe.Trim() + "\"><IdentificacaoNfse><Numero>" + nrNFSe + "</Numero><Cnpj>" + CNPJCPFPrestador + "</Cnpj>" + (IMPrestador == "" ? "" : "<InscricaoMunicipal>" + IMPrestador + "</InscricaoMunicipal>") + "<CodigoMunicipio>" + cdMunicipio + "</CodigoMunicipio></IdentificacaoNfse><CodigoCancelamento>" + cdCancelamento + "</CodigoCancelamento></InfPedidoCancelamento></Pedido>";
-                msgDados = "<CancelarNfseEnvio>" + requisicaoCancelar.ToString() + "</CancelarNfseEnvio>";
+                msgDados = "<CancelarNfseEnvio>" + requisicaoCancelar + "</CancelarNfseEnvio>";
             }
             else
             {
                 // An 11-digit document becomes Cpf and a 14-digit one Cnpj; the validation has
                 // already rejected every other length.
                 requisicaoCancelar = "<Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>" + nrNFSe + "</Numero><CpfCnpj>" + (CNPJCPFPrestador.Length == 14 ? "<Cnpj>" + CNPJCPFPrestador + "</Cnpj>" : "<Cpf>" + CNPJCPFPrestador + "</Cpf>") + "</CpfCnpj>" + (IMPrestador == "" ? "" : "<InscricaoMunicipal>" + IMPrestador + "</InscricaoMunicipal>") + "<CodigoMunicipio>" + cdMunicipio + "</CodigoMunicipio></IdentificacaoNfse><CodigoCancelamento>" + cdCancelamento + "</CodigoCancelamento></InfPedidoCancelamento></Pedido>";
-                msgDados = "<CancelarNfseEnvio>" + requisicaoCancelar.ToString() + "</CancelarNfseEnvio>";
+                msgDados = "<CancelarNfseEnvio>" + requisicaoCancelar + "</CancelarNfseEnvio>";
 
                 NFSe_Util.Util assinaDocsXMLDSig = new NFSe_Util.Util();
                 msgDados = assinaDocsXMLDSig.Assinar(msgDados, "", "", certificado, out cStat, out msgResultado);
@@ -124,7 +124,7 @@ namespace NFSe_DLL.Servicos.NFSe.ABRASF2_03
 
             // The schema path is built from the application base folder, so the NFSe_Util schema
             // folder has to be deployed next to the executable.
-            string pathWSDL = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory).ToString();
+            string pathWSDL = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
             string XSD = pathWSDL + @"\NFSe_Util\NFSe_Schemas\2.03\nfse_v2-03-2016.xsd";
 
             if (!ManipulaXML.ValidaXMLSchema(XSD, "http://www.abrasf.org.br/nfse.xsd", msgDados, out msgResultado, out cStat))

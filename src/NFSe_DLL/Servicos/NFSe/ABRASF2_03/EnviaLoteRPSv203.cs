@@ -80,7 +80,7 @@ namespace NFSe_DLL.Servicos.NFSe.ABRASF2_03
             }                                                        
 
 
-            string pathWSDL = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory).ToString();
+            string pathWSDL = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
             string XSD = pathWSDL + @"\NFSe_Util\NFSe_Schemas\2.03\nfse_v2-03-2016.xsd";
 
             //GERAR ASSINATURA E VALIDAR
@@ -140,7 +140,7 @@ namespace NFSe_DLL.Servicos.NFSe.ABRASF2_03
 
                 //Salva o arquivo de envio assinado.
                 string xRetorno;
-                bool b = ManipulaArquivos.GravarArquivo(out xRetorno, msgDados, arquivoEntrada);
+                ManipulaArquivos.GravarArquivo(out xRetorno, msgDados, arquivoEntrada);
             }
 
             //Caso tudo funcione perfeitamente.
