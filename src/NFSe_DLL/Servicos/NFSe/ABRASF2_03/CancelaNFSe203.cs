@@ -124,10 +124,10 @@ namespace NFSe_DLL.Servicos.NFSe.ABRASF2_03
 
             // The schema path is built from the application base folder, so the NFSe_Util schema
             // folder has to be deployed next to the executable.
-            string pathWSDL = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
-            string XSD = pathWSDL + @"\NFSe_Util\NFSe_Schemas\2.03\nfse_v2-03-2016.xsd";
+            string path = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
+            string pathSchema = path + @"\NFSe_Util\NFSe_Schemas\2.03\nfse_v2-03-2016.xsd";
 
-            if (!ManipulaXML.ValidaXMLSchema(XSD, "http://www.abrasf.org.br/nfse.xsd", msgDados, out msgResultado, out cStat))
+            if (!ManipulaXML.ValidaXMLSchema(pathSchema, "http://www.abrasf.org.br/nfse.xsd", msgDados, out msgResultado, out cStat))
             {
                 return false;
             }

@@ -80,8 +80,8 @@ namespace NFSe_DLL.Servicos.NFSe.ABRASF2_03
             }                                                        
 
 
-            string pathWSDL = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
-            string XSD = pathWSDL + @"\NFSe_Util\NFSe_Schemas\2.03\nfse_v2-03-2016.xsd";
+            string path = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
+            string pathSchema = path + @"\NFSe_Util\NFSe_Schemas\2.03\nfse_v2-03-2016.xsd";
 
             //GERAR ASSINATURA E VALIDAR
             msgDados = assinaDocsXMLDSig.Assinar(msgDados, "", "", certificado, out cdResultado, out msgResultado);
@@ -93,7 +93,7 @@ namespace NFSe_DLL.Servicos.NFSe.ABRASF2_03
             }
 
 
-            if (!ManipulaXML.ValidaXMLSchema(XSD, "http://www.abrasf.org.br/nfse.xsd", msgDados, out msgResultado, out cdResultado))
+            if (!ManipulaXML.ValidaXMLSchema(pathSchema, "http://www.abrasf.org.br/nfse.xsd", msgDados, out msgResultado, out cdResultado))
             {
                 return "";
             }

@@ -118,10 +118,10 @@ namespace NFSe_DLL.Servicos.NFSe.ABRASF2_03
                 return false;
             }
 
-            string pathWSDL = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
-            string XSD = pathWSDL + @"\NFSe_Util\NFSe_Schemas\2.03\nfse_v2-03-2016.xsd";
+            string path = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory);
+            string pathSchema = path + @"\NFSe_Util\NFSe_Schemas\2.03\nfse_v2-03-2016.xsd";
 
-            if (!ManipulaXML.ValidaXMLSchema(XSD, "http://www.abrasf.org.br/nfse.xsd", msgDados, out msgResult, out cdResult))
+            if (!ManipulaXML.ValidaXMLSchema(pathSchema, "http://www.abrasf.org.br/nfse.xsd", msgDados, out msgResult, out cdResult))
             {
                 return false;
             }
