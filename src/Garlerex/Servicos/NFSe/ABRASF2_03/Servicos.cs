@@ -87,7 +87,7 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
                     case "3506003": //Prefeitura de Bauru
                         
                         // ConfigWSBauru returns null for an environment other than 1 or 2.
-                        WSBauruSP.Abrasf23 ws = (WSBauruSP.Abrasf23)ConfigWSBauru(proxy, usuario, senha, tpAmbiente);
+                        WSBauruSP.Abrasf23 ws = ConfigWSBauru(proxy, usuario, senha, tpAmbiente);
                         if (ws == null)
                         {
                             cStat = -5;
@@ -169,7 +169,7 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
                         case "3506003": //Prefeitura de Bauru
                             
 
-                            WSBauruSP.Abrasf23 ws = (WSBauruSP.Abrasf23)ConfigWSBauru(proxy, usuario, senha, tpAmbiente);
+                            WSBauruSP.Abrasf23 ws = ConfigWSBauru(proxy, usuario, senha, tpAmbiente);
                             if (ws == null)
                             {
                                 cStat = -5;
@@ -397,7 +397,7 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
                         retXml = krequisicao.SendRequest(URLWebServices, nomeMetodo, certValido, stringXMLEnviar, out msgResultado, out cStat, proxy, usuario, senha);
                         break;
                     case "3506003":
-                        WSBauruSP.Abrasf23 ws = (WSBauruSP.Abrasf23)ConfigWSBauru(proxy, usuario, senha, tpAmbiente);
+                        WSBauruSP.Abrasf23 ws = ConfigWSBauru(proxy, usuario, senha, tpAmbiente);
                         if (ws == null)
                         {
                             cStat = -5;
@@ -434,7 +434,7 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
         /// Builds the Bauru proxy client; returns null when tpAmbiente is neither 1 nor 2, which
         /// callers report as cStat -5.
         /// </summary>
-        private object ConfigWSBauru(string proxy, string usuario, string senha, int tpAmbiente)
+        private WSBauruSP.Abrasf23 ConfigWSBauru(string proxy, string usuario, string senha, int tpAmbiente)
         {
 
             //antes de consumir o WS, forçar o uso do TLS 1.2, necessário para WSs mais recentes
