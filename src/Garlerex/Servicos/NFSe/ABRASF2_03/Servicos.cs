@@ -72,7 +72,7 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
                         // envelope.
                         string stringXMLEnviar = criaEnvelopeSoap.CriarEnvelopeSoapCancelarNFSe(XML, versaoDados, versaoDados);
                         //Envia o XML. 
-                        Requisicao krequisicao = new Requisicao();
+                        Requisicao requisicao = new Requisicao();
 
                         int cStatInteiro = 0;
 
@@ -80,7 +80,7 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
                         // SendRequest on the next line, so only the request outcome reaches the
                         // caller.
                         System.Security.Cryptography.X509Certificates.X509Certificate2 certValido = Garlerex.Util.PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out cStatInteiro, certificado);
-                        retXml = krequisicao.SendRequest(URLWebServices, nomeMetodo, certValido, stringXMLEnviar, out msgResultado, out cStat, proxy, usuario, senha);
+                        retXml = requisicao.SendRequest(URLWebServices, nomeMetodo, certValido, stringXMLEnviar, out msgResultado, out cStat, proxy, usuario, senha);
                         break;
                     // Bauru ignores the certificate and goes through the generated proxy client
                     // configured by ConfigWSBauru.
@@ -159,12 +159,12 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
                             Garlerex.Servicos.NFSe.ABRASF2_03.CriaEnvelopeSoap enviaEnvelope = new CriaEnvelopeSoap();
                             string stringXMLEnviar = enviaEnvelope.CriarEnvelopeSoapRecepciona(XML, versaoDados, versaoDados);
                             //Envia o XML.
-                            Garlerex.Servicos.NFSe.ABRASF2_03.Requisicao krequisicao = new Requisicao();
+                            Garlerex.Servicos.NFSe.ABRASF2_03.Requisicao requisicao = new Requisicao();
 
                             int cStatInteiro = 0;
 
                             System.Security.Cryptography.X509Certificates.X509Certificate2 certValido = Garlerex.Util.PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out cStatInteiro, certificado);
-                            retXml = krequisicao.SendRequest(URLWebServices, nomeMetodo, certValido, stringXMLEnviar, out msgResultado, out cStat, proxy, usuario, senha);
+                            retXml = requisicao.SendRequest(URLWebServices, nomeMetodo, certValido, stringXMLEnviar, out msgResultado, out cStat, proxy, usuario, senha);
                             break;
                         case "3506003": //Prefeitura de Bauru
                             
@@ -216,7 +216,7 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
             int cStatInteiro = 0;
 
             CriaEnvelopeSoap criaEnvelopeSoap = null;
-            Requisicao krequisicao = null;
+            Requisicao requisicao = null;
 
             // The certificate is looked up before the municipality check, so an unsupported city
             // still pays for the store lookup.
@@ -248,8 +248,8 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
                     criaEnvelopeSoap = new CriaEnvelopeSoap();
                     retSoapEnviadaWs = criaEnvelopeSoap.CriarEnvelopeSoapEnviarLoteRpsSincrono(XML, versao, versao);
                     //Envia o XML. 
-                    krequisicao = new Requisicao();
-                    retXml = krequisicao.SendRequest(URLWebServices, nomeMetodo, certValido, retSoapEnviadaWs, out msgResultado, out cStat, proxy, usuario, senha);
+                    requisicao = new Requisicao();
+                    retXml = requisicao.SendRequest(URLWebServices, nomeMetodo, certValido, retSoapEnviadaWs, out msgResultado, out cStat, proxy, usuario, senha);
                     break;
                 default:
                     msgResultado = "Munícípio (" + cdMunicipio + ") não é suportado.";
@@ -339,8 +339,8 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
                 // Status from the lookup is replaced by SendRequest right after; a missing
                 // certificate only shows through the request failing.
                 System.Security.Cryptography.X509Certificates.X509Certificate2 certValido = Garlerex.Util.PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out cStat, certificado);
-                Requisicao krequisicao = new Requisicao();
-                retXml = krequisicao.SendRequest(URLWebServices, nomeMetodo, certValido, stringXMLEnviar, out msgResultado, out cStat, proxy, usuario, senha);
+                Requisicao requisicao = new Requisicao();
+                retXml = requisicao.SendRequest(URLWebServices, nomeMetodo, certValido, stringXMLEnviar, out msgResultado, out cStat, proxy, usuario, senha);
             }
             catch (Exception ex)
             {
@@ -393,8 +393,8 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
                         CriaEnvelopeSoap criaEnvelopeSoap = new CriaEnvelopeSoap();
                         string stringXMLEnviar = criaEnvelopeSoap.CriarEnvelopeSoapConsulta(XMLConsulta, versaoDados, versaoDados);
                         System.Security.Cryptography.X509Certificates.X509Certificate2 certValido = Garlerex.Util.PegaCertRepositorX509Store.PegarCertRepositorX509Store(out msgResultado, out cStat, certificado);
-                        Requisicao krequisicao = new Requisicao();
-                        retXml = krequisicao.SendRequest(URLWebServices, nomeMetodo, certValido, stringXMLEnviar, out msgResultado, out cStat, proxy, usuario, senha);
+                        Requisicao requisicao = new Requisicao();
+                        retXml = requisicao.SendRequest(URLWebServices, nomeMetodo, certValido, stringXMLEnviar, out msgResultado, out cStat, proxy, usuario, senha);
                         break;
                     case "3506003":
                         WSBauruSP.Abrasf23 ws = ConfigWSBauru(proxy, usuario, senha, tpAmbiente);
