@@ -207,7 +207,6 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
             msgResultado = "Erro não inexperado.";
             cStat = -9999;
 
-            //XML retornado pelo Webservice.
             // O XML retornado pelo Webservice.
             string retXml = "";
             string nomeMetodo = "";
