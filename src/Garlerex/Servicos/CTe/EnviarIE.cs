@@ -162,7 +162,7 @@ namespace Garlerex.Servicos.CTe
                 msgResultado = NOME_FUNCAO + " erro ao informar a versão do XML. Esta função está disponível a partir da versão 4.00 do CT-e.";
                 return true;
             }
-            else if (tpAmbiente != 1 && tpAmbiente != 2)
+            else if (tpAmbiente != GarlerexDLL.tpAmb.PRODUCAO && tpAmbiente != GarlerexDLL.tpAmb.HOMOLOGACAO)
             {
                 msgResultado = NOME_FUNCAO + " o código de tipo de ambiente não é válido.";
                 return true;

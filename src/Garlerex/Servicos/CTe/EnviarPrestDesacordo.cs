@@ -115,7 +115,7 @@ namespace Garlerex.Servicos.CTe
                 msgResultado = NOME_FUNCAO + ": o diretório '" + System.IO.Path.GetDirectoryName(arquivoDestino) + "' informado não foi localizado.";
                 return true;
             }
-            else if (ambiente != 1 && ambiente != 2)
+            else if (ambiente != GarlerexDLL.tpAmb.PRODUCAO && ambiente != GarlerexDLL.tpAmb.HOMOLOGACAO)
             {
                 msgResultado = NOME_FUNCAO + ": a informação do parâmetro 'iTpAmbiente' (" + ambiente.ToString() + ") não é válida! Deve ser informado o código 1 para ambiente de produção ou 2 para ambiente de homologação";
                 return true;

@@ -166,7 +166,7 @@ namespace Garlerex.Servicos.NFSe
             }
 
             //*=== ptpAmb =================================================================================================
-            if (!(tipoAmbiente == 1 || tipoAmbiente == 2))
+            if (!(tipoAmbiente == GarlerexDLL.tpAmb.PRODUCAO || tipoAmbiente == GarlerexDLL.tpAmb.HOMOLOGACAO))
             {
                 msgResultado = NOME_FUNCAO + " o código de tipo de ambiente não é válida.";
                 return true;

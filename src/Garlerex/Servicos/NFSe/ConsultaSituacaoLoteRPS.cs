@@ -100,7 +100,7 @@ namespace Garlerex.Servicos.NFSe
             // *=== tpAmbiente =================================================================================================
             // 1 - Produção
             // 2 - Homologação
-            if (!(tpAmbiente == 1 || tpAmbiente == 2))
+            if (!(tpAmbiente == GarlerexDLL.tpAmb.PRODUCAO || tpAmbiente == GarlerexDLL.tpAmb.HOMOLOGACAO))
             {
                 msgResultado = NOME_FUNCAO + " o código de tipo de ambiente não é válida.";
                 return true;

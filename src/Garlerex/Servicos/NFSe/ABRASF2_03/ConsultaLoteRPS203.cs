@@ -164,7 +164,7 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
             // *=== tpAmbiente =================================================================================================
             // 1 - Produção
             // 2 - Homologação
-            if (!(tpAmbiente == 1 || tpAmbiente == 2))
+            if (!(tpAmbiente == GarlerexDLL.tpAmb.PRODUCAO || tpAmbiente == GarlerexDLL.tpAmb.HOMOLOGACAO))
             {
                 cStat = -5;
                 msgResultado = NOME_FUNCAO + " o código de tipo de ambiente não é válida (" + tpAmbiente.ToString() + ").";

@@ -124,7 +124,7 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
         {
             // Each check sets cStat -5 and returns true on the first failure, so only one problem
             // is reported per call.
-            if (!((tpAmbiente == 1) || (tpAmbiente == 2)))
+            if (!((tpAmbiente == GarlerexDLL.tpAmb.PRODUCAO) || (tpAmbiente == GarlerexDLL.tpAmb.HOMOLOGACAO)))
             {
                 cStat = -5;
                 msgResultado = NOME_FUNCAO + " o código de tipo de ambiente não é válida (" + tpAmbiente + ").";

@@ -46,11 +46,11 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
                         URLWebServices = "";
                         // Only 1 (production) and 2 (homologation) are accepted; any other value
                         // stops before anything is sent.
-                        if (tpAmbiente == 2) //homologação
+                        if (tpAmbiente == GarlerexDLL.tpAmb.HOMOLOGACAO)
                         {
                             URLWebServices = "http://200.159.89.202:8091/NFSe.Portal.Integracao.Teste/Services.svc";
                         }
-                        else if (tpAmbiente == 1) //produção
+                        else if (tpAmbiente == GarlerexDLL.tpAmb.PRODUCAO)
                         {
                             URLWebServices = "http://200.159.89.202:8091/nfse.portal.integracao/Services.svc";
                         }
@@ -137,11 +137,11 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
                         case "3550407":
                             nomeMetodo = "http://tempuri.org/INFSEGeracao/RecepcionarLoteRps";
                             URLWebServices = "";
-                            if (tpAmbiente == 2) //homologação
+                            if (tpAmbiente == GarlerexDLL.tpAmb.HOMOLOGACAO)
                             {
                                 URLWebServices = "http://200.159.89.202:8091/NFSe.Portal.Integracao.Teste/Services.svc";
                             }
-                            else if (tpAmbiente == 1) //produção
+                            else if (tpAmbiente == GarlerexDLL.tpAmb.PRODUCAO)
                             {
                                 URLWebServices = "http://200.159.89.202:8091/nfse.portal.integracao/Services.svc";
                             }
@@ -226,11 +226,11 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
             {
                 case "3550407":
                     nomeMetodo = "http://tempuri.org/INFSEGeracao/EnviarLoteRpsSincrono";
-                    if (tpAmbiente == 2) //homologação
+                    if (tpAmbiente == GarlerexDLL.tpAmb.HOMOLOGACAO)
                     {
                         URLWebServices = "http://200.159.89.202:8091/NFSe.Portal.Integracao.Teste/Services.svc";
                     }
-                    else if (tpAmbiente == 1) //produção
+                    else if (tpAmbiente == GarlerexDLL.tpAmb.PRODUCAO)
                     {
                         URLWebServices = "http://200.159.89.202:8091/nfse.portal.integracao/Services.svc";
                     }
@@ -287,11 +287,11 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
                 {
                     case "3550407":
                         nomeMetodo = "http://tempuri.org/INFSEConsultas/ConsultarNfseServicoPrestado";
-                        if (tpAmbiente == 2) //homologação
+                        if (tpAmbiente == GarlerexDLL.tpAmb.HOMOLOGACAO)
                         {
                             URLWebServices = "http://200.159.89.202:8091/NFSe.Portal.Integracao.Teste/Services.svc";
                         }
-                        else if (tpAmbiente == 1) //produção
+                        else if (tpAmbiente == GarlerexDLL.tpAmb.PRODUCAO)
                         {
                             URLWebServices = "http://200.159.89.202:8091/nfse.portal.integracao/Services.svc";
                         }
@@ -305,11 +305,11 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
 
                     case "3506003":
                         nomeMetodo = "http://nfse.abrasf.org.br/Abrasf23/consultarNfseServicoPrestado";
-                        if (tpAmbiente == 2) //homologação
+                        if (tpAmbiente == GarlerexDLL.tpAmb.HOMOLOGACAO)
                         {
                             URLWebServices = "https://homologacao.siltecnologia.com.br/tbbauru/services/Abrasf23";
                         }
-                        else if (tpAmbiente == 1) //produção
+                        else if (tpAmbiente == GarlerexDLL.tpAmb.PRODUCAO)
                         {
                             URLWebServices = "https://tributario.bauru.sp.gov.br/services/Abrasf23";
                         }
@@ -370,11 +370,11 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
                     case "3550407":
                         nomeMetodo = "http://tempuri.org/INFSEConsultas/ConsultarLoteRps";
                         URLWebServices = "";
-                        if (tpAmbiente == 2) //homologação
+                        if (tpAmbiente == GarlerexDLL.tpAmb.HOMOLOGACAO)
                         {
                             URLWebServices = "http://200.159.89.202:8091/NFSe.Portal.Integracao.Teste/Services.svc";
                         }
-                        else if (tpAmbiente == 1) //produção
+                        else if (tpAmbiente == GarlerexDLL.tpAmb.PRODUCAO)
                         {
                             URLWebServices = "http://200.159.89.202:8091/nfse.portal.integracao/Services.svc";
                         }
@@ -458,11 +458,11 @@ namespace Garlerex.Servicos.NFSe.ABRASF2_03
             /**Acrescenta 5 minutos para timeout **/
             ws.Timeout = 300000;
 
-            if (tpAmbiente == 2) //homologação
+            if (tpAmbiente == GarlerexDLL.tpAmb.HOMOLOGACAO)
             {
                 ws.Url = "https://homologacao.siltecnologia.com.br/tbbauru/services/Abrasf23";
             }
-            else if (tpAmbiente == 1) //produção
+            else if (tpAmbiente == GarlerexDLL.tpAmb.PRODUCAO)
             {
                 ws.Url = "https://tributario.bauru.sp.gov.br/services/Abrasf23";
             }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml;
+using Garlerex;
 using Garlerex.Util;
 
 namespace NFSe_DLL.Servicos.NFSe.ABRASF2_03
@@ -182,7 +183,7 @@ namespace NFSe_DLL.Servicos.NFSe.ABRASF2_03
                 msgResultado = NOME_FUNCAO + "o código de cancelamento \"" + cdCancelamento + "\" não é válido!";
                 return true;
             }
-            if (tpAmbiente != 1 && tpAmbiente != 2)
+            if (tpAmbiente != GarlerexDLL.tpAmb.PRODUCAO && tpAmbiente != GarlerexDLL.tpAmb.HOMOLOGACAO)
             {
                 cStat = -5;
                 msgResultado = NOME_FUNCAO + " o código de tipo de ambiente não é válida.";

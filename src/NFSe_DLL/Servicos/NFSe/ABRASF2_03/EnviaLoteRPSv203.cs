@@ -1,3 +1,4 @@
+using Garlerex;
 using Garlerex.Util;
 using NFSe_Util;
 using System;
@@ -189,7 +190,7 @@ namespace NFSe_DLL.Servicos.NFSe.ABRASF2_03
                 return true;
             }
             // Only 1 (production) and 2 (homologation) are accepted.
-            if (tpAmbiente > 2 || tpAmbiente < 1)
+            if (tpAmbiente > GarlerexDLL.tpAmb.HOMOLOGACAO || tpAmbiente < GarlerexDLL.tpAmb.PRODUCAO)
             {
                 msgResultado = NOME_FUNCAO + "parâmetro \"iTpAmbiente\" não é inválido (" + tpAmbiente.ToString() + ").";
                 return true;

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Xml;
+using Garlerex;
 using Garlerex.Util;
 using NFSe_Util;
 using static Garlerex.Util.ValidaLicenca;
@@ -215,7 +216,7 @@ namespace NFSe_DLL.Servicos.NFSe.ABRASF2_03
                 return true;
             }
 
-            if (tpAmbiente > 2 || tpAmbiente < 1)
+            if (tpAmbiente > GarlerexDLL.tpAmb.HOMOLOGACAO || tpAmbiente < GarlerexDLL.tpAmb.PRODUCAO)
             {
                 msgResultado = NOME_FUNCAO + "parâmetro \"iTpAmbiente\" não é inválido (" + tpAmbiente.ToString() + ").";
                 return true;
