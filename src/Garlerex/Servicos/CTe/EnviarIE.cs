@@ -322,13 +322,13 @@ namespace Garlerex.Servicos.CTe
                         vParams.xJustMotivo = valor.Trim();
                         break;
                     case "latitude":
-                        double intValor1;
+                        double doubleValor;
                         // Parses using the current culture, so the decimal separator depends on
                         // the machine's regional settings.
-                        if (double.TryParse(valor, out intValor1)) { vParams.latitude = intValor1; }
+                        if (double.TryParse(valor, out doubleValor)) { vParams.latitude = doubleValor; }
                         break;
                     case "longitude":
-                        if (double.TryParse(valor, out intValor1)) { vParams.longitude = intValor1; }
+                        if (double.TryParse(valor, out doubleValor)) { vParams.longitude = doubleValor; }
                         break;
                     case "arqTentativaEntrega":
                         vParams.pathImageTentativaEntregaHash = valor.Trim();
